@@ -62,7 +62,7 @@ internal static class ServiceClient
         RunAsync(new PipeRequest { Command = "sync-now", FullDeleteCheck = fullDeleteCheck });
 
     public static Task<(bool Ok, string Message, PipeResponse Response)> PauseAsync(int? minutes, string? company = null) =>
-        RunAsync(new PipeRequest { Command = "pause", Minutes = minutes, Company = company });
+        RunAsync(new PipeRequest { Command = "pause", PauseMinutes = minutes, Company = company });
 
     public static Task<(bool Ok, string Message, PipeResponse Response)> ResumeAsync(string? company = null) =>
         RunAsync(new PipeRequest { Command = "resume", Company = company });

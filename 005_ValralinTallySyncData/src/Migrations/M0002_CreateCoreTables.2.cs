@@ -1,15 +1,18 @@
 using FluentMigrator;
+using FluentMigrator.Builders.Execute;
 
 namespace Valralin.TallySync.Data.Migrations;
 
 /// <summary>
-/// FluentMigrator applies migrations in ascending version order, so this number must stay above
-/// earlier ones and never change once applied.
+/// The rest of migration 2026110302: dbo.Items and dbo.SyncLog, created at the end of its Up.
+/// Raw SQL cannot be reversed automatically, so these tables are not dropped by a rollback.
 /// </summary>
-[Migration(2026110302, "Create core tables")]
-public sealed class M0002_CreateCoreTables : AutoReversingMigration
+public sealed partial class M0002_CreateCoreTables
 {
-    public override void Up()
+    // AutoReversingMigration offers no Execute of its own.
+    private IExecuteExpressionRoot Execute => IfDatabase(_ => true).Execute;
+
+    private void CreateItemsAndSyncLog()
     {
         // NEWSEQUENTIALID keeps new keys ascending, so inserts append to the clustered primary key
         // instead of splitting pages. Quantity must be positive, so zero is rejected.

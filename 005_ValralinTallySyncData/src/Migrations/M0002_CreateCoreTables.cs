@@ -545,5 +545,7 @@ public sealed partial class M0002_CreateCoreTables : AutoReversingMigration
             .WithColumn("AckDate").AsDate().Nullable()          // .Item3
             .WithColumn("EWayBillNo").AsString(50).Nullable()   // .Item4
             .WithColumn("EWayBillDate").AsDate().Nullable();    // .Item5
+
+        CreateItemsAndSyncLog();
     }
 }
