@@ -34,7 +34,9 @@ public static partial class XmlSanitizer
                 clean?.Append(c);
                 if (pair)
                 {
-                    clean?.Append(text[++i]);
+                    // Not inside the ?. call, which would skip the increment while clean is null.
+                    i++;
+                    clean?.Append(text[i]);
                 }
             }
             else
