@@ -316,6 +316,7 @@ public sealed partial class Session
         var r = new PayloadReader(payload);
         r.AllHeaders();
         int request = r.UShort();
+        _options.Log($"[{_spid}] transaction request {request}");
         switch (request)
         {
             case 5: // TM_BEGIN_XACT

@@ -548,7 +548,9 @@ public sealed class Translator
                 p = c;
                 continue;
             }
-            sb.Append(' ').Append(Render(p, p + 1));
+            int next = t.IsName ? SkipName(p) : p + 1;
+            sb.Append(' ').Append(Render(p, next));
+            p = next - 1;
         }
         return sb.ToString().Trim();
     }
