@@ -1,0 +1,49 @@
+// Stand-in for TallyPrime's XML gateway, for development and tests only: the reports Tally has
+// built in, computed from the books.
+using System.Text;
+
+namespace TallyGateway;
+
+public static class Reports
+{
+    /// <summary>
+    /// Each group directly under Primary that is not revenue, with its closing balance as a main
+    /// amount, then the groups and ledgers right under it with sub amounts; then the profit and
+    /// loss ledger. Balances are signed, debit negative; Stock-in-Hand holds the closing stock.
+    /// </summary>
+    public static string BalanceSheet(Books books, Evaluator evaluator)
+    {
+        var xml = new StringBuilder();
+        var closingStock = books.All("StockItem").Sum(s => evaluator.Stock(s).Value);
+        foreach (var top in Under(books, "Group", "Primary").Where(g => !Evaluator.Truth(evaluator.Get(g, "IsRevenue"))))
+        {
+            Line(xml, top["Name"], string.Empty, Evaluator.Text(GroupClosing(books, evaluator, top, closingStock)));
+            foreach (var group in Under(books, "Group", top["Name"]))
+                Line(xml, group["Name"], Evaluator.Text(GroupClosing(books, evaluator, group, closingStock)), string.Empty);
+            foreach (var ledger in Under(books, "Ledger", top["Name"]))
+                Line(xml, ledger["Name"], Evaluator.Text(evaluator.LedgerClosing(ledger)), string.Empty);
+        }
+        foreach (var ledger in Under(books, "Ledger", "Primary"))
+            Line(xml, ledger["Name"], string.Empty, Evaluator.Text(evaluator.LedgerClosing(ledger)));
+        return xml.ToString();
+    }
+
+    public static string TrialBalance(Books books, Evaluator evaluator) => string.Empty;
+
+    private static void Line(StringBuilder xml, string name, string sub, string main) =>
+        xml.Append("<DSPDISPNAME>").Append(Gateway.Esc(name)).Append("</DSPDISPNAME>")
+            .Append("<BSSUBAMT>").Append(sub).Append("</BSSUBAMT><BSMAINAMT>").Append(main).Append("</BSMAINAMT>");
+
+    private static IEnumerable<Obj> Under(Books books, string type, string parent) => books.All(type)
+        .Where(o => o["Parent"].Equals(parent, StringComparison.OrdinalIgnoreCase)
+            && !o["Name"].Equals(parent, StringComparison.OrdinalIgnoreCase));
+
+    private static decimal GroupClosing(Books books, Evaluator evaluator, Obj group, decimal closingStock) =>
+        Under(books, "Ledger", group["Name"]).Sum(evaluator.LedgerClosing)
+        + Under(books, "Group", group["Name"]).Sum(g => GroupClosing(books, evaluator, g, closingStock))
+        - (IsStockInHand(group) ? closingStock : 0m);
+
+    private static bool IsStockInHand(Obj group) =>
+        group["Name"].Equals("Stock-in-Hand", StringComparison.OrdinalIgnoreCase)
+        || group["ReservedName"].Equals("Stock-in-Hand", StringComparison.OrdinalIgnoreCase);
+}
