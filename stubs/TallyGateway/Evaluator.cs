@@ -197,9 +197,12 @@ public sealed partial class Evaluator(DateOnly? to)
     /// <summary>
     /// Opening balance plus the entries of posting vouchers. A ledger directly under Primary (the
     /// profit and loss ledger) also takes the period's profit: every revenue ledger's balance and
-    /// the rise in stock value.
+    /// the rise in stock value, unless <paramref name="withProfit"/> is false (the Trial Balance,
+    /// which lists those apart).
     /// </summary>
-    public decimal LedgerClosing(Obj ledger)
+    public decimal LedgerClosing(Obj ledger) => LedgerClosing(ledger, true);
+
+    public decimal LedgerClosing(Obj ledger, bool withProfit)
     {
         var books = ledger.Books;
         var name = ledger["Name"];
@@ -207,7 +210,7 @@ public sealed partial class Evaluator(DateOnly? to)
             .SelectMany(v => v.Kids("AllLedgerEntries"))
             .Where(e => e["LedgerName"].Equals(name, StringComparison.OrdinalIgnoreCase))
             .Sum(e => Num(e["Amount"]));
-        if (ledger["Parent"].Equals("Primary", StringComparison.OrdinalIgnoreCase))
+        if (withProfit && ledger["Parent"].Equals("Primary", StringComparison.OrdinalIgnoreCase))
         {
             closing += books.All("Ledger").Where(l => Truth(Get(l, "IsRevenue"))).Sum(LedgerClosing);
             closing += books.All("StockItem").Sum(s => Stock(s).Value - Math.Abs(Num(s["OpeningValue"])));

@@ -7,12 +7,14 @@ using System.Xml.Linq;
 namespace TallyGateway;
 
 /// <summary>The named company is not among the folders of the data folder.</summary>
-public sealed class NotOpenException(string company) : Exception($"Company '{company}' is not open.");
+public sealed class NotOpenException(string company) : Exception($"Could not set 'SVCurrentCompany' to '{company}'");
 
 /// <summary>
 /// Reads the request, finds the company it names (SVCURRENTCOMPANY) and answers it: a report the
 /// request defines itself in TDL (REPORT, FORM, PART, LINE, FIELD, COLLECTION, SYSTEM Formulae),
-/// or a report Tally has built in (Trial Balance, Balance Sheet).
+/// the objects of a collection it defines (TYPE Collection), or a report Tally has built in
+/// (Trial Balance, Balance Sheet). The Company collection lists every open company; anything else
+/// needs the named company open, or the answer is an error.
 /// </summary>
 public static class Gateway
 {
@@ -30,19 +32,28 @@ public static class Gateway
             Books Current() => books ?? throw new NotOpenException(companyName);
             var evaluator = new Evaluator(Evaluator.AsDate(variables.GetValueOrDefault("SVTODATE", string.Empty)));
 
-            var id = request.Element("HEADER")?.Element("ID")?.Value.Trim();
+            var header = request.Element("HEADER");
+            var id = header?.Element("ID")?.Value.Trim();
             var tdl = request.Descendants("TDLMESSAGE").FirstOrDefault();
             if (id is not null && tdl is not null)
-                return Envelope(new TdlReport(tdl, evaluator, type =>
+            {
+                var report = new TdlReport(tdl, evaluator, type =>
                     type.Equals("Company", StringComparison.OrdinalIgnoreCase)
-                        ? open.SelectMany(b => b.All("Company")) : Current().All(type)).Render(id));
+                        ? open.SelectMany(b => b.All("Company")) : Current().All(type));
+                return header?.Element("TYPE")?.Value.Trim() switch
+                {
+                    "Data" => Envelope(report.Render(id)),
+                    "Collection" => Envelope("<BODY><DATA><COLLECTION>" + report.Export(id) + "</COLLECTION></DATA></BODY>"),
+                    _ => Refusal,
+                };
+            }
 
-            var reportName = request.Descendants("REPORTNAME").FirstOrDefault()?.Value.Trim();
-            return reportName switch
+            return request.Descendants("REPORTNAME").FirstOrDefault()?.Value.Trim() switch
             {
                 "Balance Sheet" => Envelope(Reports.BalanceSheet(Current(), evaluator)),
                 "Trial Balance" => Envelope(Reports.TrialBalance(Current(), evaluator)),
-                _ => Error($"Report '{reportName ?? id}' is not known."),
+                { } name => Error($"Could not find Report '{name}'!"),
+                null => Refusal,
             };
         }
         catch (NotOpenException ex)
@@ -59,7 +70,10 @@ public static class Gateway
 
     /// <summary>Tally's answer to a request it cannot carry out.</summary>
     public static string Error(string message) =>
-        "<RESPONSE><LINEERROR>" + Esc(message) + "</LINEERROR></RESPONSE>";
+        "<ENVELOPE><LINEERROR>" + Esc(message) + "</LINEERROR></ENVELOPE>";
+
+    /// <summary>Tally's answer to a request it does not understand at all.</summary>
+    private const string Refusal = "<RESPONSE>Unknown Request, cannot be processed</RESPONSE>";
 
     public static string Esc(string value) => SecurityElement.Escape(value) ?? string.Empty;
 }
@@ -108,15 +122,95 @@ public sealed class TdlReport(XElement tdl, Evaluator evaluator, Func<string, IE
                 Line(line, each);
     }
 
+    /// <summary>
+    /// A collection the request defines: the objects of its TYPE, or of its SOURCECOLLECTION, that
+    /// pass its FILTERs; with BY, one summary object per distinct key, holding the keys and the
+    /// AGGRCOMPUTE values (Sum, Count, Max or Min of a formula). Any other name is a list of the
+    /// object in hand.
+    /// </summary>
     private IEnumerable<Obj> Collection(string name, Obj? obj)
     {
         var defined = tdl.Elements("COLLECTION").FirstOrDefault(e =>
             string.Equals((string?)e.Attribute("NAME"), name, StringComparison.OrdinalIgnoreCase));
         if (defined is null) return obj?.Kids(name) ?? [];
-        var type = defined.Element("TYPE")?.Value.Trim() ?? throw new FormatException($"Collection '{name}' has no TYPE.");
+        var source = defined.Element("SOURCECOLLECTION")?.Value.Trim();
+        var type = defined.Element("TYPE")?.Value.Trim();
+        var objects = source is { Length: > 0 } ? Collection(source, obj)
+            : type is { Length: > 0 } ? collectionOfType(type)
+            : throw new FormatException($"Collection '{name}' has no TYPE.");
         var filters = List(defined, "FILTER")
             .Select(f => Formula(Definition("SYSTEM", f).Value)).ToList();
-        return collectionOfType(type).Where(o => filters.All(f => evaluator.Test(f, o))).ToList();
+        var kept = objects.Where(o => filters.All(f => evaluator.Test(f, o))).ToList();
+        var by = defined.Elements("BY").Select(Pair).ToList();
+        if (by.Count == 0) return kept;
+        var aggregates = defined.Elements("AGGRCOMPUTE").Select(e => e.Value.Split(':', 3).Select(s => s.Trim()).ToArray()).ToList();
+        return kept
+            .GroupBy(o => string.Join("\u0001", by.Select(b => Evaluator.Text(evaluator.Eval(b.Formula, o)))))
+            .Select(group =>
+            {
+                var first = group.First();
+                var columns = by.ToDictionary(b => b.Name, b => Evaluator.Text(evaluator.Eval(b.Formula, first)), StringComparer.OrdinalIgnoreCase);
+                foreach (var a in aggregates)
+                {
+                    var values = group.Select(o => Evaluator.Num(evaluator.Eval(Formula(a[2]), o))).ToList();
+                    columns[a[0]] = Evaluator.Text(a[1].ToLowerInvariant() switch
+                    {
+                        "sum" => values.Sum(), "count" => (decimal)values.Count,
+                        "max" => values.Max(), "min" => values.Min(),
+                        _ => throw new FormatException($"Unknown aggregate '{a[1]}'."),
+                    });
+                }
+                return new Obj(first.Books, name, columns, null);
+            })
+            .ToList();
+    }
+
+    /// <summary>"Name : formula", as in BY.</summary>
+    private (string Name, Node Formula) Pair(XElement e)
+    {
+        var parts = e.Value.Split(':', 2);
+        if (parts.Length < 2) throw new FormatException($"'{e.Value}' is not 'name : formula'.");
+        return (parts[0].Trim(), Formula(parts[1]));
+    }
+
+    /// <summary>
+    /// Tally's own XML for each object of the collection: an element named after its type, with
+    /// its name, and for each FETCH a list (NAME.LIST elements, each with all it holds) or a value.
+    /// Dates are written yyyyMMdd.
+    /// </summary>
+    public string Export(string collectionName)
+    {
+        var defined = Definition("COLLECTION", collectionName);
+        var fetch = List(defined, "FETCH").ToList();
+        foreach (var o in Collection(collectionName, null))
+        {
+            var tag = o.Type.ToUpperInvariant();
+            _out.Append('<').Append(tag).Append(" NAME=\"").Append(Gateway.Esc(o["Name"])).Append("\">");
+            foreach (var name in fetch)
+            {
+                if (o.Children.ContainsKey(name)) foreach (var kid in o.Kids(name)) Object(name, kid);
+                else Value(name, evaluator.Get(o, name));
+            }
+            _out.Append("</").Append(tag).Append('>');
+        }
+        return _out.ToString();
+    }
+
+    private void Object(string list, Obj obj)
+    {
+        _out.Append('<').Append(list.ToUpperInvariant()).Append(".LIST>");
+        foreach (var (column, value) in obj.Columns.Where(c => !c.Key.StartsWith('#')))
+            Value(column, value);
+        foreach (var (name, kids) in obj.Children)
+            foreach (var kid in kids) Object(name, kid);
+        _out.Append("</").Append(list.ToUpperInvariant()).Append(".LIST>");
+    }
+
+    private void Value(string name, string value)
+    {
+        if (Evaluator.AsDate(value) is { } day && value.Contains('-')) value = Evaluator.Text(day);
+        var tag = name.ToUpperInvariant();
+        _out.Append('<').Append(tag).Append('>').Append(Gateway.Esc(value)).Append("</").Append(tag).Append('>');
     }
 
     private void Line(string name, Obj? obj)

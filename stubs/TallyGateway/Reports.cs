@@ -28,7 +28,35 @@ public static class Reports
         return xml.ToString();
     }
 
-    public static string TrialBalance(Books books, Evaluator evaluator) => string.Empty;
+    /// <summary>
+    /// Each group directly under Primary with its closing balance, then the groups and ledgers
+    /// right under it; the ledgers directly under Primary; and the opening stock. Debit balances
+    /// are written as debit amounts (negative), credit balances as credit amounts, so the lines
+    /// add up to nothing.
+    /// </summary>
+    public static string TrialBalance(Books books, Evaluator evaluator)
+    {
+        var xml = new StringBuilder();
+        foreach (var top in Under(books, "Group", "Primary"))
+        {
+            Amounts(xml, top["Name"], GroupClosing(books, evaluator, top, 0m));
+            foreach (var group in Under(books, "Group", top["Name"]))
+                Amounts(xml, group["Name"], GroupClosing(books, evaluator, group, 0m));
+            foreach (var ledger in Under(books, "Ledger", top["Name"]))
+                Amounts(xml, ledger["Name"], evaluator.LedgerClosing(ledger, withProfit: false));
+        }
+        foreach (var ledger in Under(books, "Ledger", "Primary"))
+            Amounts(xml, ledger["Name"], evaluator.LedgerClosing(ledger, withProfit: false));
+        var openingStock = books.All("StockItem").Sum(s => Math.Abs(Evaluator.Num(s["OpeningValue"])));
+        if (openingStock != 0) Amounts(xml, "Opening Stock", -openingStock);
+        return xml.ToString();
+    }
+
+    private static void Amounts(StringBuilder xml, string name, decimal closing) =>
+        xml.Append("<DSPACCNAME><DSPDISPNAME>").Append(Gateway.Esc(name)).Append("</DSPDISPNAME></DSPACCNAME>")
+            .Append("<DSPACCINFO><DSPCLDRAMTA>").Append(closing < 0 ? Evaluator.Text(closing) : string.Empty)
+            .Append("</DSPCLDRAMTA><DSPCLCRAMTA>").Append(closing > 0 ? Evaluator.Text(closing) : string.Empty)
+            .Append("</DSPCLCRAMTA></DSPACCINFO>");
 
     private static void Line(StringBuilder xml, string name, string sub, string main) =>
         xml.Append("<DSPDISPNAME>").Append(Gateway.Esc(name)).Append("</DSPDISPNAME>")
