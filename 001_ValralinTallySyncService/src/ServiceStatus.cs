@@ -221,10 +221,12 @@ public sealed class ServiceStatus
                 return;
             }
 
-            // Auth errors outrank settings problems, which outrank other errors.
+            // Auth errors outrank settings problems, which outrank other errors; a loop waiting
+            // for Tally comes after them.
             var failing = Group(SyncState.AuthError)
                           ?? Group(SyncState.SettingsProblem)
-                          ?? Group(SyncState.Error);
+                          ?? Group(SyncState.Error)
+                          ?? Group(SyncState.WaitingForTally);
             // With three loops and one paused, the Idle message reads "2 of 3 companies up to
             // date; 1 paused."
             var (state, message) = failing
