@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Valralin.TallySync.Core;
 using Valralin.TallySync.Core.Ipc;
 using Valralin.TallySync.Data;
@@ -67,27 +68,35 @@ public sealed partial class CommandHandler
     /// </summary>
     public async Task<PipeResponse> HandleAsync(PipeRequest request, string caller, CancellationToken ct)
     {
-        // An unknown command throws instead of returning a failed response.
-        return request.Command switch
+        try
         {
-            PipeCommands.Login => await LoginAsync(request, caller, ct),
-            PipeCommands.ChangePassword => await ChangePasswordAsync(request, caller, ct),
-            PipeCommands.ForgotPassword => await ForgotPasswordAsync(request, ct),
-            PipeCommands.Signup => await SignupAsync(request, caller, ct),
-            PipeCommands.Logout => _auth.Logout(),
-            PipeCommands.Status => await StatusAsync(request.IncludeRuns == true, ct),
-            PipeCommands.SyncNow => SyncNow(request.FullDeleteCheck == true, caller),
-            PipeCommands.Pause => await PauseAsync(request.Company, request.PauseMinutes, caller, ct),
-            PipeCommands.Resume => await ResumeAsync(request.Company, caller, ct),
-            PipeCommands.GetSettings => GetSettings(),
-            PipeCommands.SaveSettings => await SaveSettingsAsync(request, caller, ct),
-            PipeCommands.AddCompany => SaveCompany(request, caller),
-            PipeCommands.RemoveCompany => RemoveCompany(request, caller),
-            PipeCommands.StartSync => StartSync(request, caller),
-            PipeCommands.Stop => StopSync(caller),
-            PipeCommands.StartSetupDatabase => StartSetupDatabase(caller),
-            _ => throw new InvalidOperationException($"Command \"{request.Command}\" is not a sync command."),
-        };
+            return request.Command switch
+            {
+                PipeCommands.Login => await LoginAsync(request, caller, ct),
+                PipeCommands.ChangePassword => await ChangePasswordAsync(request, caller, ct),
+                PipeCommands.ForgotPassword => await ForgotPasswordAsync(request, ct),
+                PipeCommands.Signup => await SignupAsync(request, caller, ct),
+                PipeCommands.Logout => _auth.Logout(),
+                PipeCommands.Status => await StatusAsync(request.IncludeRuns == true, ct),
+                PipeCommands.SyncNow => SyncNow(request.FullDeleteCheck == true, caller),
+                PipeCommands.Pause => await PauseAsync(request.Company, request.PauseMinutes, caller, ct),
+                PipeCommands.Resume => await ResumeAsync(request.Company, caller, ct),
+                PipeCommands.GetSettings => GetSettings(),
+                PipeCommands.SaveSettings => await SaveSettingsAsync(request, caller, ct),
+                PipeCommands.AddCompany => SaveCompany(request, caller),
+                PipeCommands.RemoveCompany => RemoveCompany(request, caller),
+                PipeCommands.StartSync => StartSync(request, caller),
+                PipeCommands.Stop => StopSync(caller),
+                PipeCommands.StartSetupDatabase => StartSetupDatabase(caller),
+                _ => throw new InvalidOperationException($"Command \"{request.Command}\" is not a sync command."),
+            };
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or ArgumentException)
+        {
+            // Text thrown for the user (an unknown command, no database or company yet, an
+            // incomplete connection form) goes back as a failed reply.
+            return PipeResponse.Fail(ex.Message);
+        }
     }
 
     /// <summary>
@@ -594,7 +603,7 @@ public sealed partial class CommandHandler
     /// </summary>
     private PipeResponse SyncNow(bool fullDeleteCheck, string caller)
     {
-        IReadOnlyList<CompanySnapshot> snapshots = _status.Companies;
+        IReadOnlyList<ServiceStatus.CompanySnapshot> snapshots = _status.Companies;
         // The Count > 0 guard stops an empty company list from counting as "all paused", since All
         // is true on an empty list.
         if (_status.Current.State == SyncState.Paused || (snapshots.Count > 0 && snapshots.All(c => c.State == SyncState.Paused)))
@@ -1015,11 +1024,36 @@ public sealed partial class CommandHandler
         };
 
         Directory.CreateDirectory(ServicePaths.DataFolder);
+        // The service reads its settings from the TallySync section; what the file already holds
+        // there and in its other sections is kept, and only the form's values are replaced.
+        JsonObject root = File.Exists(ServicePaths.SettingsFile) ? JsonNode.Parse(File.ReadAllText(ServicePaths.SettingsFile)) as JsonObject ?? new() : new();
+        if (root[ServiceOptions.Section] is not JsonObject section)
+        {
+            root[ServiceOptions.Section] = section = new JsonObject();
+        }
+
+        Merge(section, JsonSerializer.SerializeToNode(file)!.AsObject());
         // The file is written to a temp file and then moved over the old one. A reader never sees
         // a half-written settings file.
         string tmp = ServicePaths.SettingsFile + ".tmp";
-        File.WriteAllText(tmp, JsonSerializer.Serialize(file, new JsonSerializerOptions { WriteIndented = true }));
+        File.WriteAllText(tmp, root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
         File.Move(tmp, ServicePaths.SettingsFile, overwrite: true);
+    }
+
+    /// <summary>Copies <paramref name="values"/> into <paramref name="into"/>, object by object, keeping what it does not name.</summary>
+    private static void Merge(JsonObject into, JsonObject values)
+    {
+        foreach ((string key, JsonNode? value) in values)
+        {
+            if (into[key] is JsonObject inner && value is JsonObject more)
+            {
+                Merge(inner, more);
+            }
+            else
+            {
+                into[key] = value?.DeepClone();
+            }
+        }
     }
 
     private static string MergeConnectionString(SqlSettingsDto sql)

@@ -36,7 +36,7 @@ public sealed class SyncSignals
     }
 
     /// <summary>A service sync job: wake, and optionally request a full delete check.</summary>
-    public void RequestSync(bool fullDeleteCheck)
+    public void RequestSync(bool fullDeleteCheck = false)
     {
         // Repeated requests before the loop takes the flag collapse into one delete check.
         if (fullDeleteCheck) Interlocked.Exchange(ref _fullDeleteCheck, 1);
