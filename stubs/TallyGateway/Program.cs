@@ -11,7 +11,8 @@ var builder = WebApplication.CreateBuilder(args);
 builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
 if (string.IsNullOrEmpty(builder.Configuration["urls"]))
     builder.WebHost.UseUrls("http://127.0.0.1:9000");
-var data = Path.GetFullPath(builder.Configuration["Data"] ?? Path.Combine(builder.Environment.ContentRootPath, "data"));
+// By default the data folder beside this project (the program runs from its bin/<configuration>/net10.0).
+var data = Path.GetFullPath(builder.Configuration["Data"] ?? Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "data"));
 
 var app = builder.Build();
 app.Logger.LogInformation("Tally gateway stand-in: companies from {Data}", data);

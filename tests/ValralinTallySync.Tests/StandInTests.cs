@@ -93,7 +93,7 @@ public class StandInTests
     {
         using var gateway = StandIn.TallyGateway();
         using var tally = Client(gateway);
-        var books = Path.Combine(gateway.Data!, Company);
+        var books = Path.Combine(gateway.Data!, "SampleTraders");
         File.AppendAllLines(Path.Combine(books, "Voucher.tsv"),
             ["V0900\t133\t133\t2025-03-15\tReceipt\tR/900\t\t\tAcme Retail\tMaharashtra\tAdded\tNo\tNo\tNo\tNo\t\t\t"]);
         File.AppendAllLines(Path.Combine(books, "Voucher.AllLedgerEntries.tsv"),
@@ -282,7 +282,7 @@ public class StandInTests
             }
         }
 
-        public static StandIn TallyGateway() => new("TallyGateway", "Sample Traders", []);
+        public static StandIn TallyGateway() => new("TallyGateway", "SampleTraders", []);
 
         public static StandIn AccountServer(params string[] args) => new("AccountServer", null, args);
 
