@@ -8,14 +8,16 @@ public static class Reports
 {
     /// <summary>
     /// Each group directly under Primary that is not revenue, with its closing balance as a main
-    /// amount, then the groups and ledgers right under it with sub amounts; then the profit and
-    /// loss ledger. Balances are signed, debit negative; Stock-in-Hand holds the closing stock.
+    /// amount, then the groups and ledgers right under it with sub amounts: the liabilities, the
+    /// profit and loss ledger, then the assets. Balances are signed, debit negative; Stock-in-Hand
+    /// holds the closing stock.
     /// </summary>
     public static string BalanceSheet(Books books, Evaluator evaluator)
     {
         var xml = new StringBuilder();
         var closingStock = books.All("StockItem").Sum(s => evaluator.Stock(s).Value);
-        foreach (var top in Under(books, "Group", "Primary").Where(g => !Evaluator.Truth(evaluator.Get(g, "IsRevenue"))))
+        var tops = Under(books, "Group", "Primary").Where(g => !Evaluator.Truth(evaluator.Get(g, "IsRevenue"))).ToList();
+        void Section(Obj top)
         {
             Line(xml, top["Name"], string.Empty, Evaluator.Text(GroupClosing(books, evaluator, top, closingStock)));
             foreach (var group in Under(books, "Group", top["Name"]))
@@ -23,8 +25,10 @@ public static class Reports
             foreach (var ledger in Under(books, "Ledger", top["Name"]))
                 Line(xml, ledger["Name"], Evaluator.Text(evaluator.LedgerClosing(ledger)), string.Empty);
         }
+        foreach (var top in tops.Where(g => !Evaluator.Truth(evaluator.Get(g, "IsDeemedPositive")))) Section(top);
         foreach (var ledger in Under(books, "Ledger", "Primary"))
             Line(xml, ledger["Name"], string.Empty, Evaluator.Text(evaluator.LedgerClosing(ledger)));
+        foreach (var top in tops.Where(g => Evaluator.Truth(evaluator.Get(g, "IsDeemedPositive")))) Section(top);
         return xml.ToString();
     }
 
