@@ -27,7 +27,7 @@ internal static class ServiceClient
 
     public static string LogFolder => Path.Combine(DataFolder, "logs");
 
-    public static async Task<StatusDto> StatusAsync(bool includeRuns)
+    public static async Task<StatusDto> StatusAsync(bool includeRuns = false)
     {
         // A request that includes run history gets 10 seconds; a plain status gets 5.
         var response = await PipeClient.SendAsync(new PipeRequest
@@ -58,7 +58,7 @@ internal static class ServiceClient
         }
     }
 
-    public static Task<(bool Ok, string Message, PipeResponse Response)> SyncNowAsync(bool fullDeleteCheck) =>
+    public static Task<(bool Ok, string Message, PipeResponse Response)> SyncNowAsync(bool fullDeleteCheck = false) =>
         RunAsync(new PipeRequest { Command = "sync-now", FullDeleteCheck = fullDeleteCheck });
 
     public static Task<(bool Ok, string Message, PipeResponse Response)> PauseAsync(int? minutes, string? company = null) =>

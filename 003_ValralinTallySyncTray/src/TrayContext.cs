@@ -127,7 +127,7 @@ internal sealed class TrayContext : ApplicationContext
         // service was restarting), so syncing again from the menu is the first thing to
         // suggest. Verifying what has been deleted from Tally is not needed for that.
         _syncNow.Click += async (_, _) => Feedback(await ServiceClient.SyncNowAsync());
-        _deleteCheck.Click += async (_, _) => Feedback(await ServiceClient.SyncNowAsync(checkDeletes: true));
+        _deleteCheck.Click += async (_, _) => Feedback(await ServiceClient.SyncNowAsync(fullDeleteCheck: true));
 
         PauseMenu.Fill(_pause.DropDownItems, null, Run);
         // The submenu is rebuilt from the latest status each time it opens. The fill at startup
@@ -452,7 +452,7 @@ internal sealed class TrayContext : ApplicationContext
     /// PauseMenu gets this as the action for its items. The reply is shown as a balloon like the
     /// other menu actions.
     /// </summary>
-    private async void Run(Task<(bool ok, string message, Valralin.TallySync.Core.Ipc.PipeResponse? data)> request) => Feedback(await request);
+    private async void Run(Task<(bool ok, string message, Valralin.TallySync.Core.Ipc.PipeResponse data)> request) => Feedback(await request);
 
     private void Feedback((bool ok, string message, PipeResponse? data) result)
     {
