@@ -39,10 +39,10 @@ internal sealed class SettingsForm : Form
     private readonly System.Windows.Forms.Timer _timer;
 
     private SettingsDto? _settings;
-    private SetupDto? _setup;
     private bool _intervalShown;
     private bool _watchingSetup;
     private bool _loading;
+    private bool _filling;
 
     public SettingsForm()
     {
@@ -57,7 +57,7 @@ internal sealed class SettingsForm : Form
             Height = 130,
             Margin = new Padding(3, 0, 3, 6),
         };
-        foreach (var (text, width) in new[] { ("Company", 160), ("Tally URL", 150), ("Load from", 85), ("Load to", 85), ("Data", 180) })
+        foreach (var (text, width) in new[] { ("Company", 130), ("Tally URL", 125), ("Load from", 72), ("Load to", 72), ("Loaded", 155) })
             _list.Columns.Add(text, width);
         _name = Ui.Input("Company name");
         _url = Ui.Input("Tally URL");
@@ -107,7 +107,7 @@ internal sealed class SettingsForm : Form
         stack.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         stack.Controls.Add(_loadResult);
 
-        stack.Controls.Add(Ui.Heading2("Step 1: Tally companies"));
+        stack.Controls.Add(Step("Step 1: Tally companies"));
         stack.Controls.Add(Ui.Hint(
             "The companies copied into the database, each from the Tally that has it open, and the period its first load covers. " +
             "Choose a company in the list to change or remove it; removing a company also deletes its data from the database.", TextWidth));
@@ -117,7 +117,7 @@ internal sealed class SettingsForm : Form
         stack.Controls.Add(Row(_save, _new, _remove));
         stack.Controls.Add(_companyResult);
 
-        stack.Controls.Add(Ui.Heading2("Step 2: Add Tally configuration"));
+        stack.Controls.Add(Step("Step 2: Add Tally configuration"));
         stack.Controls.Add(Ui.Hint(
             "Creates the database and its tables, then sets up ValralinAI's connection for your company. " +
             "It can take a few minutes; running it again is safe.", TextWidth));
@@ -125,7 +125,7 @@ internal sealed class SettingsForm : Form
         stack.Controls.Add(Row(_addConfiguration));
         stack.Controls.Add(_setupResult);
 
-        stack.Controls.Add(Ui.Heading2("Step 4: Sync"));
+        stack.Controls.Add(Step("Step 4: Sync"));
         stack.Controls.Add(Ui.Hint(
             "How often the changes made in Tally are copied. A company never loaded gets its whole period first.", TextWidth));
         stack.Controls.Add(Row(Ui.FieldLabel("Sync every"), _interval, Ui.FieldLabel("minutes")));
@@ -155,6 +155,13 @@ internal sealed class SettingsForm : Form
         _timer.Tick += async (_, _) => await LoadAsync();
         Shown += async (_, _) => await LoadAsync();
         FormClosed += (_, _) => _timer.Stop();
+    }
+
+    private static Control Step(string title)
+    {
+        var heading = Ui.Heading2(title);
+        heading.Margin = new Padding(0, 14, 0, 6);
+        return heading;
     }
 
     /// <summary>Two label-over-input pairs a row, each half the width.</summary>
@@ -195,8 +202,7 @@ internal sealed class SettingsForm : Form
             }
             _loadResult.Visible = false;
             _settings = response.Settings;
-            _setup = response.Setup;
-            Fill(_settings, _setup);
+            Fill(_settings, response.Setup);
         }
         finally
         {
@@ -207,13 +213,15 @@ internal sealed class SettingsForm : Form
     private void Fill(SettingsDto settings, SetupDto setup)
     {
         var selected = Selected();
+        // Selecting the row again must not overwrite what is being typed into its fields.
+        _filling = true;
         _list.BeginUpdate();
         _list.Items.Clear();
         foreach (var c in settings.Companies)
         {
             var loaded = setup.Loaded.FirstOrDefault(l => Same(l.Company, c.Name));
             var data = setup.Removing.Any(r => Same(r, c.Name)) ? "being removed..."
-                : loaded is null ? "not loaded yet" : $"loaded {loaded.From} to {loaded.To}";
+                : loaded is null ? "not yet" : $"{loaded.From} to {loaded.To}";
             _list.Items.Add(new ListViewItem([c.Name, c.TallyUrl, c.LoadFrom, c.LoadTo.Length == 0 ? "today" : c.LoadTo, data]) { Tag = c });
         }
         // A removed company leaves the list at once; while its data is deleted it is still shown.
@@ -222,6 +230,7 @@ internal sealed class SettingsForm : Form
         foreach (ListViewItem item in _list.Items)
             item.Selected = selected is not null && Same(item.Text, selected);
         _list.EndUpdate();
+        _filling = false;
 
         _removeError.Visible = false;
         if (setup.RemoveError is { Length: > 0 } removeError)
@@ -270,7 +279,7 @@ internal sealed class SettingsForm : Form
 
     private void ShowSelected()
     {
-        if (_list.SelectedItems.Count == 0 || _list.SelectedItems[0].Tag is not CompanyDto c)
+        if (_filling || _list.SelectedItems.Count == 0 || _list.SelectedItems[0].Tag is not CompanyDto c)
             return;
         _name.Text = c.Name;
         _url.Text = c.TallyUrl;
@@ -334,7 +343,7 @@ internal sealed class SettingsForm : Form
         if (reload)
         {
             company = _reloadWhich.SelectedIndex > 0 ? _reloadWhich.SelectedItem as string : null;
-            if (MessageBox.Show(this, $"Reload {company ?? "every company"} from Tally?\n\nIts data is loaded again in full, which can take a while.",
+            if (MessageBox.Show(this, $"Reload {company ?? "every company"} from Tally?\n\nThe data is loaded again in full, which can take a while.",
                     "Reload from Tally", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
                 return;
         }

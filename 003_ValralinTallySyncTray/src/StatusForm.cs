@@ -41,8 +41,8 @@ internal sealed class StatusForm : Form
         _times = new Label { AutoSize = true, ForeColor = Ui.Muted, Margin = new Padding(3, 0, 3, 8) };
         _account = new Label { AutoSize = true, ForeColor = Ui.Muted, Anchor = AnchorStyles.Left, Margin = new Padding(3, 8, 3, 0) };
 
-        _companies = List(("Company", 170), ("State", 130), ("Last sync", 150), ("Next sync", 150), ("Message", 400));
-        _runs = List(("Company", 150), ("Run", 90), ("Started", 150), ("Took", 70), ("Result", 90), ("Rows +/~/−", 110), ("Error", 400));
+        _companies = List(("Company", 140), ("State", 100), ("Last sync", 140), ("Next sync", 150), ("Message", 230));
+        _runs = List(("Company", 130), ("Run", 90), ("Started", 130), ("Took", 70), ("Result", 80), ("Rows +/~/−", 100), ("Error", 160));
 
         var head = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0) };
         head.Controls.Add(_dot);
@@ -54,7 +54,7 @@ internal sealed class StatusForm : Form
         refresh.Click += async (_, _) => await AskAsync();
         var close = Ui.Primary("Close");
         close.Click += (_, _) => Close();
-        var buttons = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Dock = DockStyle.Fill, Margin = new Padding(0, 8, 0, 0) };
+        var buttons = new FlowLayoutPanel { AutoSize = true, WrapContents = false, FlowDirection = FlowDirection.RightToLeft, Anchor = AnchorStyles.Right, Margin = new Padding(0, 8, 0, 0) };
         buttons.Controls.AddRange([close, setup, refresh]);
         var foot = new TableLayoutPanel { AutoSize = true, ColumnCount = 2, Dock = DockStyle.Fill, Margin = new Padding(0) };
         foot.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));

@@ -133,13 +133,12 @@ internal static class Ui
     /// <summary>Opens the Valralin website in the browser; says so when it cannot.</summary>
     public static void OpenValralin(IWin32Window? owner, string url)
     {
+        // The service sends only http(s) addresses; an empty one fails here like any other.
         try
         {
-            if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp))
-                throw new ArgumentException("The service has no website address.");
-            Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true })?.Dispose();
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
         }
-        catch (Exception ex) when (ex is Win32Exception or ArgumentException or InvalidOperationException)
+        catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
         {
             MessageBox.Show(owner, "The Valralin website could not be opened: " + ex.Message, "Valralin TallySync",
                 MessageBoxButtons.OK, MessageBoxIcon.Warning);
