@@ -48,23 +48,23 @@ CREATE OR REPLACE FUNCTION tsql.charindex(text, text) RETURNS integer LANGUAGE s
 
 -- TRY_CONVERT: NULL where SQL Server's conversion fails.
 CREATE OR REPLACE FUNCTION tsql.try_numeric(text, integer, integer) RETURNS numeric LANGUAGE sql IMMUTABLE AS $$
-  SELECT CASE WHEN $1 ~ '^\s*[-+]?(\d+\.?\d*|\.\d+)\s*$' AND abs(round(btrim($1)::numeric, $3)) < 10::numeric ^ ($2 - $3)
+  SELECT CASE WHEN $1 COLLATE "C" ~ '^\s*[-+]?(\d+\.?\d*|\.\d+)\s*$' AND abs(round(btrim($1)::numeric, $3)) < 10::numeric ^ ($2 - $3)
               THEN round(btrim($1)::numeric, $3) END$$;
 CREATE OR REPLACE FUNCTION tsql.try_numeric(numeric, integer, integer) RETURNS numeric LANGUAGE sql IMMUTABLE AS $$
   SELECT CASE WHEN abs(round($1, $3)) < 10::numeric ^ ($2 - $3) THEN round($1, $3) END$$;
 CREATE OR REPLACE FUNCTION tsql.try_bigint(text) RETURNS bigint LANGUAGE sql IMMUTABLE AS $$
-  SELECT CASE WHEN $1 ~ '^\s*[-+]?\d{1,19}\s*$' AND btrim($1)::numeric BETWEEN -9223372036854775808 AND 9223372036854775807
+  SELECT CASE WHEN $1 COLLATE "C" ~ '^\s*[-+]?\d{1,19}\s*$' AND btrim($1)::numeric BETWEEN -9223372036854775808 AND 9223372036854775807
               THEN btrim($1)::bigint END$$;
 CREATE OR REPLACE FUNCTION tsql.try_bigint(numeric) RETURNS bigint LANGUAGE sql IMMUTABLE AS $$
   SELECT CASE WHEN trunc($1) BETWEEN -9223372036854775808 AND 9223372036854775807 THEN trunc($1)::bigint END$$;
 CREATE OR REPLACE FUNCTION tsql.try_int(text) RETURNS integer LANGUAGE sql IMMUTABLE AS $$
-  SELECT CASE WHEN $1 ~ '^\s*[-+]?\d{1,10}\s*$' AND btrim($1)::numeric BETWEEN -2147483648 AND 2147483647
+  SELECT CASE WHEN $1 COLLATE "C" ~ '^\s*[-+]?\d{1,10}\s*$' AND btrim($1)::numeric BETWEEN -2147483648 AND 2147483647
               THEN btrim($1)::integer END$$;
 CREATE OR REPLACE FUNCTION tsql.try_int(numeric) RETURNS integer LANGUAGE sql IMMUTABLE AS $$
   SELECT CASE WHEN trunc($1) BETWEEN -2147483648 AND 2147483647 THEN trunc($1)::integer END$$;
 CREATE OR REPLACE FUNCTION tsql.try_date(text, integer DEFAULT NULL) RETURNS date LANGUAGE plpgsql IMMUTABLE AS $$
 BEGIN
-  IF $1 IS NULL OR btrim($1) !~ '^(\d{4}-\d{1,2}-\d{1,2}|\d{8})$' THEN RETURN NULL; END IF;
+  IF $1 IS NULL OR btrim($1) COLLATE "C" !~ '^(\d{4}-\d{1,2}-\d{1,2}|\d{8})$' THEN RETURN NULL; END IF;
   RETURN btrim($1)::date;
 EXCEPTION WHEN others THEN RETURN NULL;
 END $$;

@@ -43,6 +43,9 @@ public sealed partial class Session
         {
             var type = TypeOf((string)c[2]!);
             if (type.Length == -1) type.Length = 0xFFFF;
+            // SqlClient writes a bulk decimal as sign and 16 bytes whatever its precision: the
+            // column says so with the longest decimal length.
+            if (type.Type == Tds.DecimalN) type.Length = 17;
             // A NOT NULL integer or bit column has the fixed-length type, as SQL Server sends it.
             if ((bool)c[3]!)
                 type = type.Type switch
@@ -191,7 +194,11 @@ public sealed partial class Session
                 count++;
             }
             else if (token is Tds.TokDone) break;
-            else throw SqlError.Unsupported($"bulk load token 0x{token:X2}");
+            else
+            {
+                _options.Log($"[{_spid}] bulk load payload: {Convert.ToHexString(payload[..Math.Min(payload.Length, 1200)])}");
+                throw SqlError.Unsupported($"bulk load token 0x{token:X2}");
+            }
         }
         _options.Log($"[{_spid}] bulk load {count} rows into {target.Table}");
         bool savepoint = _tx != null;

@@ -86,7 +86,7 @@ public sealed class Translator
             for (int i = open + 1; i < close; i++)
                 if (_t[i].IsName && _t[i].Value.Equals(name, StringComparison.OrdinalIgnoreCase)) recursive = true;
             if (ctes.Length > 0) ctes.Append(", ");
-            ctes.Append(Render(nameAt, open + 1)).Append(Render(open + 1, close)).Append(')');
+            ctes.Append(Render(nameAt, open)).Append(" (").Append(Render(open + 1, close)).Append(')');
             pos = close + 1;
             if (pos < end && _t[pos].Kind == TokKind.Comma) { pos++; continue; }
             break;
@@ -226,7 +226,7 @@ public sealed class Translator
         if (_t[pos].Kind == TokKind.LParen) pos = Match(pos) + 1; // column aliases are not used here
         if (!_t[pos].Is("ON")) throw SqlError.Syntax(_t[pos].Text);
         int onStart = pos + 1;
-        int firstWhen = FindTop(onStart, end, t => t.Is("WHEN"));
+        int firstWhen = FindWhen(onStart, end);
         string on = Render(onStart, firstWhen);
         int outAt = FindTop(firstWhen, end, t => t.Is("OUTPUT"));
         int whenEnd = outAt >= 0 ? outAt : end;
@@ -243,7 +243,7 @@ public sealed class Translator
         int w = firstWhen;
         while (w >= 0 && w < whenEnd)
         {
-            int next = FindTop(w + 1, whenEnd, t => t.Is("WHEN"));
+            int next = FindWhen(w + 1, whenEnd);
             int clauseEnd = next >= 0 ? next : whenEnd;
             int p = w + 1;
             bool matched = true, bySource = false;
@@ -970,6 +970,22 @@ public sealed class Translator
             if (t.Kind == TokKind.LParen) depth++;
             else if (t.Kind == TokKind.RParen) depth--;
             else if (depth == 0 && pred(t)) return i;
+        }
+        return -1;
+    }
+
+    /// <summary>The next WHEN of a MERGE, past any CASE ... WHEN ... END.</summary>
+    private int FindWhen(int from, int to)
+    {
+        int depth = 0, cases = 0;
+        for (int i = from; i < to; i++)
+        {
+            var t = _t[i];
+            if (t.Kind == TokKind.LParen) depth++;
+            else if (t.Kind == TokKind.RParen) depth--;
+            else if (depth == 0 && t.Is("CASE")) cases++;
+            else if (depth == 0 && t.Is("END")) cases--;
+            else if (depth == 0 && cases == 0 && t.Is("WHEN")) return i;
         }
         return -1;
     }
