@@ -296,8 +296,17 @@ public sealed partial class Session
             if (payload[r.Pos] is 0xFF or 0xFE or 0x80) throw SqlError.Unsupported("batched RPC");
             string name = r.BVarChar();
             r.Byte(); // status flags
+            int at = r.Pos;
             var type = TdsTypes.ReadTypeInfo(r);
-            args.Add((name, TdsTypes.ToSql(TdsTypes.ReadValue(r, type), type)));
+            try
+            {
+                args.Add((name, TdsTypes.ToSql(TdsTypes.ReadValue(r, type, inRow: false), type)));
+            }
+            catch (ArgumentOutOfRangeException)
+            {
+                _options.Log($"[{_spid}] rpc parameter {name} at {at} of {payload.Length}: {Convert.ToHexString(payload.AsSpan(at, Math.Min(64, payload.Length - at)))}");
+                throw;
+            }
         }
         if (!proc.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
             throw new SqlError(2812, $"Could not find stored procedure '{proc}'.", 62);

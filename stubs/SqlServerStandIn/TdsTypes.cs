@@ -61,7 +61,7 @@ public static class TdsTypes
 
     /// <summary>A value as .NET: long, bool, decimal (or string beyond decimal), double, string,
     /// DateOnly, DateTime, DateTimeOffset, TimeSpan, Guid, byte[]; null for NULL.</summary>
-    public static object? ReadValue(PayloadReader r, TdsType t)
+    public static object? ReadValue(PayloadReader r, TdsType t, bool inRow = true)
     {
         switch (t.Type)
         {
@@ -94,10 +94,15 @@ public static class TdsTypes
         }
         if (t.Type is Tds.NText or Tds.Text or Tds.Image)
         {
-            int ptr = r.Byte();
-            if (ptr == 0) return null;
-            r.Bytes(ptr + 8);
+            // In a row the value follows a text pointer and timestamp; as a parameter it does not.
+            if (inRow)
+            {
+                int ptr = r.Byte();
+                if (ptr == 0) return null;
+                r.Bytes(ptr + 8);
+            }
             int len = r.Int();
+            if (len == -1) return null;
             var bytes = r.Bytes(len);
             return t.Type == Tds.NText ? Encoding.Unicode.GetString(bytes) : t.Type == Tds.Text ? Encoding.Latin1.GetString(bytes) : bytes;
         }
