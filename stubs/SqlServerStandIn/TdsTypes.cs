@@ -316,7 +316,25 @@ public static class TdsTypes
     /// <summary>A parameter or variable's value as a PostgreSQL literal.</summary>
     public static SqlValue ToSql(object? v, TdsType t)
     {
-        if (v == null) return new SqlValue("NULL", t.IsString);
+        // A typed NULL keeps its type through CASE and the like (a datetime2 NULL into a datetime2
+        // column); a string NULL stays untyped, as SQL Server converts it to any type.
+        if (v == null)
+            return new SqlValue(t.Type switch
+            {
+                Tds.IntN when t.Length == 8 => "CAST(NULL AS bigint)",
+                Tds.IntN or Tds.Int4 => "CAST(NULL AS integer)",
+                Tds.Int8 => "CAST(NULL AS bigint)",
+                Tds.BitN or Tds.Bit => "CAST(NULL AS boolean)",
+                Tds.DecimalN or Tds.NumericN or Tds.MoneyN => "CAST(NULL AS numeric)",
+                Tds.FltN => "CAST(NULL AS double precision)",
+                Tds.DateN => "CAST(NULL AS date)",
+                Tds.DateTimN or Tds.DateTime2N => "CAST(NULL AS timestamp)",
+                Tds.DateTimeOffsetN => "CAST(NULL AS timestamptz)",
+                Tds.TimeN => "CAST(NULL AS time)",
+                Tds.Guid => "CAST(NULL AS uuid)",
+                Tds.BigVarBinary or Tds.BigBinary or Tds.Image => "CAST(NULL AS bytea)",
+                _ => "NULL",
+            }, t.IsString);
         return v switch
         {
             string s => new SqlValue(Translator.Literal(s), true, s),
