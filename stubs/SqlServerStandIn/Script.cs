@@ -137,7 +137,7 @@ public static class Script
         // INSERT ... EXEC, CREATE ... WITH, ALTER TABLE ... WITH CHECK, DROP ... IF EXISTS.
         if (c.Is("EXEC") || c.Is("EXECUTE")) return head.Is("INSERT");
         if (c.Is("WITH")) return !head.Is("EXEC") && !head.Is("EXECUTE") && !head.Is("SET") && !head.Is("DECLARE");
-        if (c.Is("IF")) return prev.Is("DROP") || prev.Is("TABLE") || prev.Is("INDEX") || prev.Is("SCHEMA");
+        if (c.Is("IF")) return prev.IsAny("DROP", "TABLE", "INDEX", "SCHEMA", "DATABASE", "VIEW", "COLUMN", "CONSTRAINT");
         // ON DELETE CASCADE, ON UPDATE SET NULL in a foreign key.
         if (prev.Is("ON") && (c.Is("DELETE") || c.Is("UPDATE"))) return true;
         if (c.Is("SET") && (prev.Is("DELETE") || prev.Is("UPDATE"))) return true;

@@ -221,7 +221,7 @@ public class StandInTests
     /// A stand-in of stubs/ (built with the tests) run as its own process on a free loopback port;
     /// the gateway on a copy of the sample books, which a test may edit.
     /// </summary>
-    private sealed class StandIn : IDisposable
+    internal sealed class StandIn : IDisposable
     {
         private readonly Process _process;
         private readonly ConcurrentQueue<string> _output = new();
