@@ -124,7 +124,8 @@ public sealed partial class Session
         }
         if (attention)
         {
-            if (_tx != null) await RollbackAsync(null);
+            // The cancelled statement was undone alone (its savepoint); a transaction stays open
+            // for the client to roll back, as SQL Server leaves it.
             await SendAttentionAckAsync();
             return;
         }
@@ -436,11 +437,18 @@ public sealed partial class Session
             if (savepoint) await _tx!.ReleaseAsync("stmt");
             return result;
         }
-        catch (PostgresException e)
+        catch (Exception e) when (e is NpgsqlException or OperationCanceledException)
         {
-            if (savepoint && _tx != null) await _tx.RollbackAsync("stmt");
-            _options.Log($"[{_spid}] PostgreSQL {e.SqlState}: {e.MessageText} in: {Shorten(sql, 2000)}");
-            throw SqlError.From(e);
+            // A cancelled statement (an attention) comes as OperationCanceledException.
+            var pe = e as PostgresException ?? e.InnerException as PostgresException;
+            if (savepoint && _tx != null)
+            {
+                try { await _tx.RollbackAsync("stmt"); } catch (NpgsqlException) { }
+            }
+            _options.Log($"[{_spid}] PostgreSQL {pe?.SqlState}: {pe?.MessageText ?? e.Message} in: {Shorten(sql, 2000)}");
+            if (pe != null) throw SqlError.From(pe);
+            if (e is OperationCanceledException) throw new SqlError(3617, "The query was cancelled.", 1, 25);
+            throw new SqlError(50000, "The stand-in lost its PostgreSQL connection: " + e.Message, 1, 20);
         }
         finally
         {
