@@ -1,3 +1,4 @@
+// SQL Server stand-in over PostgreSQL, for development and tests only: the T-SQL tokenizer.
 using System.Text;
 
 namespace SqlServerStandIn;

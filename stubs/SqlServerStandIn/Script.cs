@@ -1,3 +1,5 @@
+// SQL Server stand-in over PostgreSQL, for development and tests only: splits a batch into
+// statements and its IF/ELSE, BEGIN...END and RETURN.
 namespace SqlServerStandIn;
 
 /// <summary>A parsed batch: plain statements and the control flow (IF/ELSE, BEGIN...END, RETURN) around them.</summary>

@@ -1,3 +1,5 @@
+// SQL Server stand-in over PostgreSQL, for development and tests only: a batch run statement by
+// statement, with variables, IF and EXEC.
 using System.Globalization;
 using Npgsql;
 

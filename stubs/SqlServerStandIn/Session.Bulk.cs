@@ -1,3 +1,5 @@
+// SQL Server stand-in over PostgreSQL, for development and tests only: SqlBulkCopy's metadata query
+// and bulk loads.
 using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;

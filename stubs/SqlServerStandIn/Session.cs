@@ -1,3 +1,5 @@
+// SQL Server stand-in over PostgreSQL, for development and tests only: one client connection:
+// login, requests, PostgreSQL.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net.Sockets;

@@ -1,3 +1,5 @@
+// SQL Server stand-in over PostgreSQL, for development and tests only: errors with the numbers SQL
+// Server gives.
 using Npgsql;
 
 namespace SqlServerStandIn;

@@ -1,3 +1,5 @@
+// SQL Server stand-in over PostgreSQL, for development and tests only: TDS packets and tokens (MS-
+// TDS).
 using System.Buffers.Binary;
 using System.Net.Sockets;
 using System.Text;

@@ -1,3 +1,5 @@
+// SQL Server stand-in over PostgreSQL, for development and tests only: TDS data types: parameters
+// and bulk rows read, result values written.
 using System.Globalization;
 using System.Numerics;
 using System.Text;

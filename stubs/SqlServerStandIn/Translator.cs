@@ -1,3 +1,5 @@
+// SQL Server stand-in over PostgreSQL, for development and tests only: rewrites each T-SQL
+// statement as PostgreSQL.
 using System.Globalization;
 using System.Text;
 
