@@ -97,7 +97,6 @@ public sealed partial class Session
             w.Done(Tds.TokDone, Tds.DoneMore | Tds.DoneCount, Tds.CmdSelect, 0);
         }
         w.Done(Tds.TokDone, (ushort)(_tx != null ? Tds.DoneInXact : 0), 0, 0);
-        if (_options.Verbose) _options.Log(Convert.ToHexString(w.ToArray()));
     }
 
     private string Spelled(string pgName) => _names.TryGetValue(pgName, out var n) ? n : pgName;
