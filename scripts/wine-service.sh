@@ -1,0 +1,31 @@
+#!/usr/bin/env bash
+# Starts or stops the service as a Windows program under Wine, in console mode, pointed at the
+# stand-ins on 127.0.0.1 (start them first with scripts/standins.sh).
+#   scripts/wine-service.sh start | stop
+set -euo pipefail
+source "$(dirname "$0")/wine-env.sh"
+
+case "${1:-}" in
+start)
+    prefix
+    publish 001_ValralinTallySyncService service
+    mkdir -p "$programdata"
+    # The stand-ins' settings, with the SQL Server stand-in as the database, encryption off.
+    [ -f "$programdata/appsettings.json" ] || python3 - "$root/stubs/appsettings.json" "$programdata/appsettings.json" <<'PY'
+import json, sys
+settings = json.load(open(sys.argv[1]))
+settings["TallySync"]["Database"] = {"Server": "127.0.0.1,14333", "User": "sa", "Password": "stand-in",
+                                     "Encrypt": False, "TrustServerCertificate": True}
+json.dump(settings, open(sys.argv[2], "w"), indent=2)
+PY
+    display
+    wine "$run/service/Valralin.TallySync.Service.exe" >"$run/service.log" 2>&1 &
+    echo $! >"$run/service.pid"
+    echo "service started; its output: $run/service.log, its data folder: $programdata"
+    ;;
+stop)
+    stop service
+    idle
+    ;;
+*) echo "usage: $0 start|stop"; exit 2 ;;
+esac
