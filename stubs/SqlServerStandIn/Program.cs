@@ -42,8 +42,8 @@ namespace SqlServerStandIn
         public string PgHost = "127.0.0.1";
         public int PgPort = 54329;
         public string PgUser = "postgres";
-        public string User = "tallysync";
-        public string Password = "StandIn#1";
+        public string User = "sa";
+        public string Password = "stand-in";
         public string? LogFile;
         public bool Verbose = Environment.GetEnvironmentVariable("STANDIN_VERBOSE") == "1";
         private readonly object _logGate = new();

@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Starts the SQL Server stand-in: a private PostgreSQL cluster on 127.0.0.1:54329 and the TDS front
-# end on 127.0.0.1:14333 (login tallysync / StandIn#1, Encrypt=false). "start.sh stop" stops both.
+# end on 127.0.0.1:14333 (login sa / stand-in, Encrypt=false). "start.sh stop" stops both.
 # Installs Debian's postgresql when its server is missing. Everything lives in $STANDIN_DIR
 # (default /tmp/sqlserver-standin): the cluster, the logs and the pid file.
 set -euo pipefail

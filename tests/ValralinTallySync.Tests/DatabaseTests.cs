@@ -187,7 +187,7 @@ public class DatabaseTests
     private sealed class Database : IDisposable
     {
         private static readonly string Server = Environment.GetEnvironmentVariable("TALLYSYNC_TEST_SQL")
-            ?? "Server=127.0.0.1,14333;User ID=tallysync;Password=StandIn#1;Encrypt=false";
+            ?? "Server=127.0.0.1,14333;User ID=sa;Password=stand-in;Encrypt=false";
 
         public string ConnectionString { get; } =
             new SqlConnectionStringBuilder(Server) { InitialCatalog = "TS_Test" + Guid.NewGuid().ToString("N")[..12] }.ConnectionString;
