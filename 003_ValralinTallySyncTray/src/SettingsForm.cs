@@ -153,7 +153,8 @@ internal sealed class SettingsForm : Form
         // Asks again only while a job of the service runs: the setup job or a company's removal.
         _timer = new System.Windows.Forms.Timer { Interval = 2000 };
         _timer.Tick += async (_, _) => await LoadAsync();
-        Shown += async (_, _) => await LoadAsync();
+        // Read again whenever the window comes forward: the service moves on while it is in the back.
+        Activated += async (_, _) => await LoadAsync();
         FormClosed += (_, _) => _timer.Stop();
     }
 
