@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Valralin.TallySync.Core;
 using Valralin.TallySync.Core.Ipc;
@@ -161,7 +158,7 @@ public class ServiceTests
     // ---------------------------------------------------------------- commands
 
     /// <summary>The service's singletons, joined as Program registers them.</summary>
-    private static ServiceProvider Service(string apiBaseUrl = "http://127.0.0.1:9/")
+    internal static ServiceProvider Service(string apiBaseUrl = "http://127.0.0.1:9/")
     {
         var services = new ServiceCollection();
         services.AddLogging();
@@ -175,7 +172,7 @@ public class ServiceTests
         return services.BuildServiceProvider();
     }
 
-    private static Task<PipeResponse> Send(ServiceProvider service, PipeRequest request) =>
+    internal static Task<PipeResponse> Send(ServiceProvider service, PipeRequest request) =>
         service.GetRequiredService<CommandHandler>().HandleAsync(request, "tester", CancellationToken.None);
 
     [Fact]
@@ -247,152 +244,5 @@ public class ServiceTests
         var reply = (await Send(service, new PipeRequest { Command = PipeCommands.Status })).Status!;
         Assert.Equal((SyncState.Syncing, "Beta", false), (reply.State, reply.CompanyName, reply.SignedIn));
         Assert.Equal(new[] { true, false }, reply.Companies.Select(c => c.IsPaused));
-    }
-
-    // ---------------------------------------------------------------- sign-in
-
-    [Fact]
-    public async Task A_temporary_password_is_changed_before_the_pc_counts_as_signed_in()
-    {
-        using var server = new AccountServer();
-        using var service = Service(server.BaseUrl);
-
-        var first = await Send(service, new PipeRequest { Command = PipeCommands.Login, Email = "asha@acme.example", Password = "temporary" });
-        Assert.True(first.Ok && first.MustChangePassword);
-        Assert.False((await Send(service, new PipeRequest { Command = PipeCommands.Status })).Status!.SignedIn);
-
-        var change = await Send(service, new PipeRequest { Command = PipeCommands.ChangePassword, NewPassword = "secret", ConfirmPassword = "secret" });
-        Assert.Equal((true, "Password changed. Sign in with your new password."), (change.Ok, change.Message));
-
-        var login = await Send(service, new PipeRequest { Command = PipeCommands.Login, Email = "asha@acme.example", Password = "secret" });
-        Assert.True(login.Ok && !login.MustChangePassword);
-        var status = (await Send(service, new PipeRequest { Command = PipeCommands.Status })).Status!;
-        Assert.Equal((true, "asha@acme.example"), (status.SignedIn, status.AccountEmail));
-        // The account's company names the database.
-        Assert.Equal("Tally_ACME01", service.GetRequiredService<DatabaseTarget>().DatabaseName);
-
-        Assert.True((await Send(service, new PipeRequest { Command = PipeCommands.Logout })).Ok);
-        status = (await Send(service, new PipeRequest { Command = PipeCommands.Status })).Status!;
-        Assert.Equal((false, SyncState.SignedOut), (status.SignedIn, status.State));
-    }
-
-    [Fact]
-    public async Task A_wrong_password_is_refused_with_the_servers_words()
-    {
-        using var server = new AccountServer();
-        using var service = Service(server.BaseUrl);
-        var reply = await Send(service, new PipeRequest { Command = PipeCommands.Login, Email = "asha@acme.example", Password = "guess" });
-        Assert.Equal((false, "Wrong email or password."), (reply.Ok, reply.Error));
-        Assert.Null(service.GetRequiredService<AuthManager>().Session);
-    }
-
-    [Fact]
-    public async Task A_signed_in_call_turned_down_refreshes_the_tokens_and_tries_again()
-    {
-        using var server = new AccountServer();
-        using var service = Service(server.BaseUrl);
-        await Send(service, new PipeRequest { Command = PipeCommands.Login, Email = "asha@acme.example", Password = "secret" });
-        var auth = service.GetRequiredService<AuthManager>();
-
-        var result = await auth.CallAsync((client, token, ct) => client.AddTallyConfigurationAsync(token, ct), CancellationToken.None);
-        Assert.True(result.Succeeded);
-        Assert.Equal("42", AuthClient.Text(result.Data, "JobId"));
-        Assert.Equal("access-2", auth.Session!.AccessToken);
-    }
-
-    [Fact]
-    public async Task Sign_up_asks_the_server_for_the_account()
-    {
-        using var server = new AccountServer();
-        using var service = Service(server.BaseUrl);
-        var reply = await Send(service, new PipeRequest
-        {
-            Command = PipeCommands.Signup,
-            Signup = new SignupDto { CompanyName = "Acme", FirstName = "Asha", LastName = "Rao", Email = "new@acme.example" },
-        });
-        Assert.True(reply.Ok);
-        Assert.StartsWith("Check new@acme.example", reply.Message);
-        Assert.Equal("new@acme.example", server.Onboarded);
-    }
-
-    /// <summary>
-    /// Answers on 127.0.0.1 like the account server: "temporary" is a first-login password,
-    /// "secret" a usual one; access-1 is turned down by AddTallyConfiguration until refreshed.
-    /// </summary>
-    private sealed class AccountServer : IDisposable
-    {
-        private readonly HttpListener _listener = new();
-
-        public string BaseUrl { get; }
-        public string? Onboarded { get; private set; }
-
-        public AccountServer()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            BaseUrl = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-            probe.Stop();
-            _listener.Prefixes.Add(BaseUrl);
-            _listener.Start();
-            _ = Task.Run(ServeAsync);
-        }
-
-        private async Task ServeAsync()
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await _listener.GetContextAsync(); }
-                catch (Exception) { return; }
-
-                var text = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
-                var body = text.Length == 0 ? default : JsonDocument.Parse(text).RootElement;
-                var bearer = context.Request.Headers["Authorization"]?.Replace("Bearer ", "");
-                var (code, reply) = Answer(context.Request.Url!.AbsolutePath, body, bearer);
-                context.Response.StatusCode = code;
-                context.Response.ContentType = "application/json";
-                await context.Response.OutputStream.WriteAsync(JsonSerializer.SerializeToUtf8Bytes(reply));
-                context.Response.Close();
-            }
-        }
-
-        private (int, object) Answer(string path, JsonElement body, string? bearer)
-        {
-            static object Tokens(string access, bool firstLogin) => new
-            {
-                status = true, message = "OK",
-                data = new { accessToken = access, refreshToken = "refresh-" + access, expiresAtUtc = DateTime.UtcNow.AddHours(1).ToString("o"), isFirstLogin = firstLogin, userId = 7, companyId = "ACME-01" },
-            };
-
-            switch (path)
-            {
-                case "/api/Accounts/login":
-                    return body.GetProperty("password").GetString() switch
-                    {
-                        "temporary" => (200, Tokens("access-1", true)),
-                        "secret" => (200, Tokens("access-1", false)),
-                        _ => (401, new { message = "Wrong email or password." }),
-                    };
-                case "/api/Accounts/ChangePassword":
-                    return bearer == "access-1" && body.GetProperty("userId").GetInt32() == 7
-                        ? (200, new { status = true, message = "Password changed." })
-                        : (400, new { message = "Not this user." });
-                case "/api/Accounts/refresh":
-                    return body.GetProperty("refreshToken").GetString() == "refresh-access-1"
-                        ? (200, Tokens("access-2", false))
-                        : (401, new { message = "Sign in again." });
-                case "/api/TallyInteg/AddTallyConfiguration":
-                    return bearer == "access-2"
-                        ? (200, new { status = true, message = "Configured.", data = new { JobId = "42" } })
-                        : (401, new { message = "Token expired." });
-                case "/api/TallyInteg/OnboardTallyUser":
-                    Onboarded = body.GetProperty("email").GetString();
-                    return (200, new { status = true, message = "Created." });
-                default:
-                    return (200, new { status = true, message = "OK" });
-            }
-        }
-
-        public void Dispose() => _listener.Close();
     }
 }

@@ -137,22 +137,9 @@ public class StandInTests
     // ---------------------------------------------------------------- sign-in
 
     /// <summary>The service's singletons, joined as Program registers them, signing in at the stand-in.</summary>
-    private static ServiceProvider Service(StandIn accounts)
-    {
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.Configure<ServiceOptions>(o => o.Auth.ApiBaseUrl = accounts.Url);
-        services.AddSingleton<ServiceStatus>();
-        services.AddSingleton<SyncSignals>();
-        services.AddSingleton<AuthManager>();
-        services.AddSingleton<SetupState>();
-        services.AddSingleton<DatabaseTarget>();
-        services.AddSingleton<CommandHandler>();
-        return services.BuildServiceProvider();
-    }
+    private static ServiceProvider Service(StandIn accounts) => ServiceTests.Service(accounts.Url);
 
-    private static Task<PipeResponse> Send(ServiceProvider service, PipeRequest request) =>
-        service.GetRequiredService<CommandHandler>().HandleAsync(request, "tester", CancellationToken.None);
+    private static Task<PipeResponse> Send(ServiceProvider service, PipeRequest request) => ServiceTests.Send(service, request);
 
     private static PipeRequest Login(string email, string password) => new() { Command = PipeCommands.Login, Email = email, Password = password };
 
