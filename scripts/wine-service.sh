@@ -10,14 +10,8 @@ start)
     prefix
     publish 001_ValralinTallySyncService service
     mkdir -p "$programdata"
-    # The stand-ins' settings, with the SQL Server stand-in as the database, encryption off.
-    [ -f "$programdata/appsettings.json" ] || python3 - "$root/stubs/appsettings.json" "$programdata/appsettings.json" <<'PY'
-import json, sys
-settings = json.load(open(sys.argv[1]))
-settings["TallySync"]["Database"] = {"Server": "127.0.0.1,14333", "User": "sa", "Password": "stand-in",
-                                     "Encrypt": False, "TrustServerCertificate": True}
-json.dump(settings, open(sys.argv[2], "w"), indent=2)
-PY
+    # The stand-ins' settings (the SQL Server stand-in as the database, encryption off), on the first start.
+    cp -n "$root/stubs/appsettings.json" "$programdata/appsettings.json"
     display
     wine "$run/service/Valralin.TallySync.Service.exe" >"$run/service.log" 2>&1 &
     echo $! >"$run/service.pid"
