@@ -8,15 +8,22 @@ namespace TallyGateway;
 /// <summary>
 /// Values are text, decimal, bool or DateOnly. Amounts in the books are signed, debit negative;
 /// quantities are signed, inward positive. A method an object lacks is looked up on its owner,
-/// then its owner's owner. <paramref name="to"/> is the request's SVTODATE, the date balances run to.
+/// then its owner's owner. <paramref name="from"/> and <paramref name="to"/> are the request's
+/// SVFROMDATE and SVTODATE, the period whose opening and closing balances are asked for.
 /// </summary>
-public sealed partial class Evaluator(DateOnly? to)
+public sealed partial class Evaluator(DateOnly? from, DateOnly? to)
 {
     private static readonly string[] AccountingTypes =
         ["Sales", "Purchase", "Payment", "Receipt", "Journal", "Contra", "Credit Note", "Debit Note"];
     private static readonly string[] InventoryTypes =
         ["Delivery Note", "Receipt Note", "Stock Journal", "Physical Stock", "Rejections In", "Rejections Out", "Material In", "Material Out"];
     private static readonly string[] OrderTypes = ["Sales Order", "Purchase Order"];
+
+    /// <summary>SVFROMDATE, when the request gives one.</summary>
+    public DateOnly? From => from;
+
+    /// <summary>SVTODATE, when the request gives one.</summary>
+    public DateOnly? To => to;
 
     public bool Test(Node node, Obj? obj) => Truth(Eval(node, obj));
 
@@ -72,6 +79,8 @@ public sealed partial class Evaluator(DateOnly? to)
     /// <summary>The object's own column, else what Tally derives for it, else its owner's.</summary>
     public string Get(Obj obj, string name)
     {
+        // With SVFROMDATE, an opening balance is the one at that day, not the one the master holds.
+        if (from is { } start && Opening(obj, name, start) is { } opening) return opening;
         for (var o = obj; o is not null; o = o.Parent)
         {
             var has = o.Columns.TryGetValue(name, out var value);
@@ -165,14 +174,23 @@ public sealed partial class Evaluator(DateOnly? to)
             case ("ledger", "closingbalance"):
                 return Text(LedgerClosing(o));
             case ("stockitem", "closingbalance"):
-                return Text(Stock(o).Qty);
+                return Text(Stock(o, to).Qty);
             case ("stockitem", "closingvalue"):
-                return Text(-Stock(o).Value);
+                return Text(-Stock(o, to).Value);
             case ("stockitem", "closingrate"):
-                return Text(Stock(o).Rate);
+                return Text(Stock(o, to).Rate);
         }
         return null;
     }
+
+    /// <summary>A ledger's or stock item's opening balance, quantity or value as at <paramref name="start"/>.</summary>
+    private string? Opening(Obj o, string name, DateOnly start) => (o.Path.ToLowerInvariant(), name.ToLowerInvariant()) switch
+    {
+        ("ledger", "openingbalance") => Text(Balance(o, start.AddDays(-1))),
+        ("stockitem", "openingbalance") => Text(Stock(o, start.AddDays(-1)).Qty),
+        ("stockitem", "openingvalue") => Text(-Stock(o, start.AddDays(-1)).Value),
+        _ => null,
+    };
 
     /// <summary>The group directly under Primary that the master sits in.</summary>
     public static string PrimaryGroup(Obj o)
@@ -189,40 +207,61 @@ public sealed partial class Evaluator(DateOnly? to)
         return current["Name"];
     }
 
-    /// <summary>Vouchers that post: not cancelled, not optional, dated up to SVTODATE.</summary>
-    public IEnumerable<Obj> Posting(Books books) => books.All("Voucher")
+    /// <summary>Vouchers that post: not cancelled, not optional, dated up to <paramref name="upTo"/> (null: any day).</summary>
+    public static IEnumerable<Obj> Posting(Books books, DateOnly? upTo) => books.All("Voucher")
         .Where(v => !Truth(v["IsCancelled"]) && !Truth(v["IsOptional"])
-            && (to is null || AsDate(v["Date"]) is not { } day || day <= to));
+            && (upTo is null || AsDate(v["Date"]) is not { } day || day <= upTo));
+
+    /// <summary>A ledger's entries in posting vouchers dated from <paramref name="since"/> to <paramref name="upTo"/> (null: open).</summary>
+    private static decimal Entries(Obj ledger, DateOnly? since, DateOnly? upTo) => Posting(ledger.Books, upTo)
+        .Where(v => since is null || AsDate(v["Date"]) is not { } day || day >= since)
+        .SelectMany(v => v.Kids("AllLedgerEntries"))
+        .Where(e => e["LedgerName"].Equals(ledger["Name"], StringComparison.OrdinalIgnoreCase))
+        .Sum(e => Num(e["Amount"]));
 
     /// <summary>
-    /// Opening balance plus the entries of posting vouchers. A ledger directly under Primary (the
-    /// profit and loss ledger) also takes the period's profit: every revenue ledger's balance and
-    /// the rise in stock value, unless <paramref name="withProfit"/> is false (the Trial Balance,
-    /// which lists those apart).
+    /// A ledger's balance at the end of <paramref name="upTo"/>: its opening balance and its entries.
+    /// A revenue ledger starts each financial year (1 April) after the books' first at nothing, so
+    /// in a period that starts in a later year it holds only the entries since that year began; what
+    /// it held before lies in the ledger directly under Primary (Profit &amp; Loss A/c), which takes
+    /// the profit up to then.
     /// </summary>
-    public decimal LedgerClosing(Obj ledger) => LedgerClosing(ledger, true);
-
-    public decimal LedgerClosing(Obj ledger, bool withProfit)
+    public decimal Balance(Obj ledger, DateOnly? upTo)
     {
-        var books = ledger.Books;
-        var name = ledger["Name"];
-        var closing = Num(ledger["OpeningBalance"]) + Posting(books)
-            .SelectMany(v => v.Kids("AllLedgerEntries"))
-            .Where(e => e["LedgerName"].Equals(name, StringComparison.OrdinalIgnoreCase))
-            .Sum(e => Num(e["Amount"]));
-        if (withProfit && ledger["Parent"].Equals("Primary", StringComparison.OrdinalIgnoreCase))
-        {
-            closing += books.All("Ledger").Where(l => Truth(Get(l, "IsRevenue"))).Sum(LedgerClosing);
-            closing += books.All("StockItem").Sum(s => Stock(s).Value - Math.Abs(Num(s["OpeningValue"])));
-        }
-        return closing;
+        var booksFrom = AsDate(ledger.Books.Company?["BooksFrom"] ?? string.Empty) ?? DateOnly.MinValue;
+        var year = from is { } start ? new DateOnly(start.Month >= 4 ? start.Year : start.Year - 1, 4, 1) : DateOnly.MinValue;
+        var since = Truth(Get(ledger, "IsRevenue")) && year > booksFrom ? year : (DateOnly?)null;
+        var balance = (since is null ? Num(ledger["OpeningBalance"]) : 0m) + Entries(ledger, since, upTo);
+        return IsProfitAndLoss(ledger) ? balance + Profit(ledger.Books, upTo) : balance;
     }
 
-    /// <summary>Closing quantity, and its value at the average cost of the opening and inward lots.</summary>
-    public (decimal Qty, decimal Value, decimal Rate) Stock(Obj item)
+    /// <summary>The balance at SVTODATE.</summary>
+    public decimal LedgerClosing(Obj ledger) => Balance(ledger, to);
+
+    /// <summary>
+    /// A ledger's line in the Trial Balance of SVFROMDATE..SVTODATE: a revenue ledger's entries of
+    /// the period; the Profit &amp; Loss A/c its own balance with the profit before SVFROMDATE (its
+    /// opening); any other ledger its balance at SVTODATE.
+    /// </summary>
+    public decimal TrialAmount(Obj ledger)
+    {
+        if (Truth(Get(ledger, "IsRevenue"))) return Entries(ledger, from, to);
+        var own = Num(ledger["OpeningBalance"]) + Entries(ledger, null, to);
+        return IsProfitAndLoss(ledger) && from is { } start ? own + Profit(ledger.Books, start.AddDays(-1)) : own;
+    }
+
+    /// <summary>The profit from the books' start to the end of <paramref name="upTo"/>: every revenue ledger's balance and the rise in stock value.</summary>
+    private decimal Profit(Books books, DateOnly? upTo) =>
+        books.All("Ledger").Where(l => Truth(Get(l, "IsRevenue"))).Sum(l => Num(l["OpeningBalance"]) + Entries(l, null, upTo))
+        + books.All("StockItem").Sum(s => Stock(s, upTo).Value - Math.Abs(Num(s["OpeningValue"])));
+
+    private static bool IsProfitAndLoss(Obj ledger) => ledger["Parent"].Equals("Primary", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>Quantity at the end of <paramref name="upTo"/>, and its value at the average cost of the opening and inward lots.</summary>
+    public static (decimal Qty, decimal Value, decimal Rate) Stock(Obj item, DateOnly? upTo)
     {
         var name = item["Name"];
-        var entries = Posting(item.Books).SelectMany(v => v.Kids("AllInventoryEntries"))
+        var entries = Posting(item.Books, upTo).SelectMany(v => v.Kids("AllInventoryEntries"))
             .Where(e => e["StockItemName"].Equals(name, StringComparison.OrdinalIgnoreCase))
             .Select(e => (Qty: Num(e["ActualQty"]), Amount: Math.Abs(Num(e["Amount"])))).ToList();
         var openingQty = Num(item["OpeningBalance"]);

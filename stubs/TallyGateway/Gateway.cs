@@ -30,7 +30,8 @@ public static class Gateway
             var open = Directory.GetDirectories(dataFolder).Select(Books.Load).ToList();
             var books = open.FirstOrDefault(b => b.Name.Equals(companyName, StringComparison.OrdinalIgnoreCase));
             Books Current() => books ?? throw new NotOpenException(companyName);
-            var evaluator = new Evaluator(Evaluator.AsDate(variables.GetValueOrDefault("SVTODATE", string.Empty)));
+            var evaluator = new Evaluator(Evaluator.AsDate(variables.GetValueOrDefault("SVFROMDATE", string.Empty)),
+                Evaluator.AsDate(variables.GetValueOrDefault("SVTODATE", string.Empty)));
 
             var header = request.Element("HEADER");
             var id = header?.Element("ID")?.Value.Trim();

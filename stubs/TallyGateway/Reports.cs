@@ -9,19 +9,19 @@ public static class Reports
     /// <summary>
     /// Each group directly under Primary that is not revenue, with its closing balance as a main
     /// amount, then the groups and ledgers right under it with sub amounts: the liabilities, the
-    /// profit and loss ledger, then the assets. Balances are signed, debit negative; Stock-in-Hand
-    /// holds the closing stock.
+    /// profit and loss ledger, then the assets. Balances are signed, debit negative, as at SVTODATE;
+    /// Stock-in-Hand holds the closing stock.
     /// </summary>
     public static string BalanceSheet(Books books, Evaluator evaluator)
     {
         var xml = new StringBuilder();
-        var closingStock = books.All("StockItem").Sum(s => evaluator.Stock(s).Value);
+        var closingStock = books.All("StockItem").Sum(s => Evaluator.Stock(s, evaluator.To).Value);
         var tops = Under(books, "Group", "Primary").Where(g => !Evaluator.Truth(evaluator.Get(g, "IsRevenue"))).ToList();
         void Section(Obj top)
         {
-            Line(xml, top["Name"], string.Empty, Evaluator.Text(GroupClosing(books, evaluator, top, closingStock)));
+            Line(xml, top["Name"], string.Empty, Evaluator.Text(GroupClosing(books, evaluator.LedgerClosing, top, closingStock)));
             foreach (var group in Under(books, "Group", top["Name"]))
-                Line(xml, group["Name"], Evaluator.Text(GroupClosing(books, evaluator, group, closingStock)), string.Empty);
+                Line(xml, group["Name"], Evaluator.Text(GroupClosing(books, evaluator.LedgerClosing, group, closingStock)), string.Empty);
             foreach (var ledger in Under(books, "Ledger", top["Name"]))
                 Line(xml, ledger["Name"], Evaluator.Text(evaluator.LedgerClosing(ledger)), string.Empty);
         }
@@ -34,24 +34,26 @@ public static class Reports
 
     /// <summary>
     /// Each group directly under Primary with its closing balance, then the groups and ledgers
-    /// right under it; the ledgers directly under Primary; and the opening stock. Debit balances
-    /// are written as debit amounts (negative), credit balances as credit amounts, so the lines
-    /// add up to nothing.
+    /// right under it; the ledgers directly under Primary; and the opening stock. Revenue lines hold
+    /// the period's entries, the Profit &amp; Loss A/c the profit before it (see
+    /// <see cref="Evaluator.TrialAmount"/>). Debit balances are written as debit amounts (negative),
+    /// credit balances as credit amounts, so the lines add up to nothing.
     /// </summary>
     public static string TrialBalance(Books books, Evaluator evaluator)
     {
         var xml = new StringBuilder();
         foreach (var top in Under(books, "Group", "Primary"))
         {
-            Amounts(xml, top["Name"], GroupClosing(books, evaluator, top, 0m));
+            Amounts(xml, top["Name"], GroupClosing(books, evaluator.TrialAmount, top, 0m));
             foreach (var group in Under(books, "Group", top["Name"]))
-                Amounts(xml, group["Name"], GroupClosing(books, evaluator, group, 0m));
+                Amounts(xml, group["Name"], GroupClosing(books, evaluator.TrialAmount, group, 0m));
             foreach (var ledger in Under(books, "Ledger", top["Name"]))
-                Amounts(xml, ledger["Name"], evaluator.LedgerClosing(ledger, withProfit: false));
+                Amounts(xml, ledger["Name"], evaluator.TrialAmount(ledger));
         }
         foreach (var ledger in Under(books, "Ledger", "Primary"))
-            Amounts(xml, ledger["Name"], evaluator.LedgerClosing(ledger, withProfit: false));
-        var openingStock = books.All("StockItem").Sum(s => Math.Abs(Evaluator.Num(s["OpeningValue"])));
+            Amounts(xml, ledger["Name"], evaluator.TrialAmount(ledger));
+        var openingStock = books.All("StockItem").Sum(s => evaluator.From is { } from
+            ? Evaluator.Stock(s, from.AddDays(-1)).Value : Math.Abs(Evaluator.Num(s["OpeningValue"])));
         if (openingStock != 0) Amounts(xml, "Opening Stock", -openingStock);
         return xml.ToString();
     }
@@ -70,9 +72,9 @@ public static class Reports
         .Where(o => o["Parent"].Equals(parent, StringComparison.OrdinalIgnoreCase)
             && !o["Name"].Equals(parent, StringComparison.OrdinalIgnoreCase));
 
-    private static decimal GroupClosing(Books books, Evaluator evaluator, Obj group, decimal closingStock) =>
-        Under(books, "Ledger", group["Name"]).Sum(evaluator.LedgerClosing)
-        + Under(books, "Group", group["Name"]).Sum(g => GroupClosing(books, evaluator, g, closingStock))
+    private static decimal GroupClosing(Books books, Func<Obj, decimal> amount, Obj group, decimal closingStock) =>
+        Under(books, "Ledger", group["Name"]).Sum(amount)
+        + Under(books, "Group", group["Name"]).Sum(g => GroupClosing(books, amount, g, closingStock))
         - (IsStockInHand(group) ? closingStock : 0m);
 
     private static bool IsStockInHand(Obj group) =>

@@ -44,7 +44,8 @@ public class DatabaseTests
         using var gateway = StandInTests.StandIn.TallyGateway();
         using var tally = Tally(gateway);
 
-        var load = await new FullLoader(tally, db.ConnectionString, _ => { }).RunAsync(Company, BooksFrom, BooksTo);
+        // One year past the books' last voucher, which must show no profit.
+        var load = await new FullLoader(tally, db.ConnectionString, _ => { }).RunAsync(Company, BooksFrom, BooksTo.AddYears(1));
 
         Assert.Equal((51L, 132L), (load.AltMstId, load.AltVchId));
         Assert.Equal(new object?[] { 16, 32, 84, 18 }, await db.RowAsync("""
@@ -54,8 +55,12 @@ public class DatabaseTests
         var run = Assert.Single(await SyncControl.RecentRunsAsync(db.ConnectionString, load.CompanyId, 5));
         Assert.Equal(("Migration", "Succeeded", load.RunId), (run.RunType, run.Status, run.RunId));
         Assert.Equal(132L, await db.ScalarAsync("SELECT LastAlterId FROM ctl.SyncWatermark WHERE Entity = N'Voucher';"));
-        // Each financial year's profit from the loaded books equals Tally's own figure.
-        Assert.Equal(2, await db.ScalarAsync("SELECT COUNT(*) FROM core.ProfitAndLoss WHERE NetProfit = TallyNetProfit;"));
+        // Each financial year's profit from the loaded books equals Tally's own figure, and the years'
+        // profits add up to the Profit & Loss A/c of the last Balance Sheet.
+        Assert.Equal(3, await db.ScalarAsync("SELECT COUNT(*) FROM core.ProfitAndLoss WHERE NetProfit = TallyNetProfit;"));
+        Assert.Equal(0m, await db.ScalarAsync("SELECT NetProfit FROM core.ProfitAndLoss WHERE PeriodFrom = '2025-04-01';"));
+        Assert.Equal(await db.ScalarAsync("SELECT Balance FROM core.BalanceSheet WHERE PeriodFrom = '2025-04-01' AND Name = N'Profit & Loss A/c';"),
+            await db.ScalarAsync("SELECT SUM(NetProfit) FROM core.ProfitAndLoss;"));
         Assert.Equal(16, load.Reconciliation!.Lines.Count);
         Assert.Empty(load.Reconciliation.Mismatches);
     }
