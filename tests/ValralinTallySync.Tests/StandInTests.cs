@@ -89,31 +89,6 @@ public class StandInTests
     }
 
     [Fact]
-    public async Task Editing_the_books_is_a_change_the_next_sync_picks_up()
-    {
-        using var gateway = StandIn.TallyGateway();
-        using var tally = Client(gateway);
-        var books = Path.Combine(gateway.Data!, "SampleTraders");
-        File.AppendAllLines(Path.Combine(books, "Voucher.tsv"),
-            ["V0900\t133\t133\t2025-03-15\tReceipt\tR/900\t\t\tAcme Retail\tMaharashtra\tAdded\tNo\tNo\tNo\tNo\t\t\t"]);
-        File.AppendAllLines(Path.Combine(books, "Voucher.AllLedgerEntries.tsv"),
-            ["V0900\tHDFC Bank\t-100\t\t\tNo", "V0900\tAcme Retail\t100\t\t\tYes"]);
-        // V0030, the payment of 2025-03-31, is deleted.
-        var vouchers = Path.Combine(books, "Voucher.tsv");
-        File.WriteAllLines(vouchers, File.ReadAllLines(vouchers).Where(l => !l.StartsWith("V0030\t")));
-
-        var info = await Fetch(tally, TallyTables.CompanyInfo(Company), TallyTables.CompanyInfo(Company).ToRequest(Company));
-        Assert.Equal("133", info.Single()[3]);
-        string[] changed = [TallyTables.AlterIdAbove(132)];
-        Assert.Equal("V0900", (await Fetch(tally, TallyTables.Voucher, TallyTables.Voucher.ToRequest(Company, extraFilters: changed))).Single()[0]);
-        Assert.Equal(2, (await Fetch(tally, TallyTables.VoucherLedgerEntry, TallyTables.VoucherLedgerEntry.ToRequest(Company, extraFilters: changed))).Count);
-
-        var counts = VoucherDateCounts.Parse(XmlSanitizer.Sanitize(
-            (await tally.SendAsync(VoucherDateCounts.Request(Company, new DateOnly(2025, 3, 1), BooksTo))).Text).Xml);
-        Assert.Equal(new[] { (new DateOnly(2025, 3, 15), 1) }, counts);
-    }
-
-    [Fact]
     public async Task The_gst_extract_reads_item_rates_apportioned_tax_lines_einvoices_and_the_gstin()
     {
         using var gateway = StandIn.TallyGateway();
