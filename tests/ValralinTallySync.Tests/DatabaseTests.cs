@@ -1,7 +1,10 @@
 using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.DependencyInjection;
 using Valralin.TallySync.Core;
+using Valralin.TallySync.Core.Ipc;
 using Valralin.TallySync.Data;
 using Valralin.TallySync.Engine;
+using Valralin.TallySync.Service;
 using Valralin.TallySync.Tally;
 
 namespace Valralin.TallySync.Tests;
@@ -11,6 +14,7 @@ namespace Valralin.TallySync.Tests;
 /// Server stand-in (stubs/SqlServerStandIn, which .ci/run starts), with the Tally gateway stand-in
 /// serving the sample company.
 /// </summary>
+[Collection("ConnectionString")]
 public class DatabaseTests
 {
     private const string Company = "Sample Traders";
@@ -168,6 +172,67 @@ public class DatabaseTests
         Assert.False(await CompanyData.DeleteAsync(db.ConnectionString, Company, progress.Add, default));
     }
 
+    [Fact]
+    public async Task The_sync_loop_gives_a_set_up_company_its_first_full_load_and_then_leaves_it_paused()
+    {
+        using var accounts = StandInTests.StandIn.AccountServer();
+        using var gateway = StandInTests.StandIn.TallyGateway();
+        var server = new SqlConnectionStringBuilder(Database.Server);
+        using var service = ServiceTests.Service(accounts.Url, o => o.Database = new DatabaseOptions
+        {
+            Server = server.DataSource, User = server.UserID, Password = server.Password,
+            Encrypt = server.Encrypt == SqlConnectionEncryptOption.Mandatory, NamePrefix = "TS_Loop" + Guid.NewGuid().ToString("N")[..12] + "_",
+        });
+        const string email = "owner@sample-traders.example";
+        Assert.True((await ServiceTests.Send(service, StandInTests.Login(email, "Welcome-1"))).MustChangePassword);
+        await ServiceTests.Send(service, new PipeRequest { Command = PipeCommands.ChangePassword, NewPassword = "Sample-Pass-1", ConfirmPassword = "Sample-Pass-1" });
+        Assert.True((await ServiceTests.Send(service, StandInTests.Login(email, "Sample-Pass-1"))).Ok);
+        var target = service.GetRequiredService<DatabaseTarget>();
+        using var db = new Database { ConnectionString = target.Build()! };
+        // The setup file outlives the test: this account starts from a blank record.
+        var setup = service.GetRequiredService<SetupState>();
+        setup.Update(_ => new SetupRecord());
+
+        Assert.True((await ServiceTests.Send(service, new PipeRequest { Command = PipeCommands.StartSetupDatabase })).Ok);
+        var done = await Until(async () => (await ServiceTests.Send(service, new PipeRequest { Command = PipeCommands.GetSettings })).Setup!, s => !s.SetupRunning);
+        Assert.True(done is { SetupError: null, DatabaseReadyUtc: not null, ValralinConfiguredUtc: not null }, done.SetupError);
+        setup.SetCompanies([new CompanyOptions { Name = Company, TallyUrl = gateway.Url, LoadFrom = "2023-04-01", LoadTo = "2025-03-31" }]);
+        setup.Update(r => r with { SyncEnabled = true });
+
+        ConnectionString.UseProductDatabase(() => target.Configured ? target.Build() : null);
+        var worker = ActivatorUtilities.CreateInstance<SyncWorker>(service);
+        try
+        {
+            await worker.StartAsync(CancellationToken.None);
+            Task<StatusDto> Status(Func<StatusDto, bool> until) =>
+                Until(async () => (await ServiceTests.Send(service, new PipeRequest { Command = PipeCommands.Status })).Status!, until);
+
+            var loaded = (await Status(s => s.LastSyncUtc is not null)).Companies.Single();
+            Assert.StartsWith("Loaded 01-Apr-2023 to 31-Mar-2025; 16 of 16 totals agree", loaded.Message);
+            Assert.True(loaded is { State: SyncState.Idle, LastSyncUtc: not null });
+            Assert.Equal(("2023-04-01", "2025-03-31"), (setup.Current.LoadedFor(Company)!.From, setup.Current.LoadedFor(Company)!.To));
+
+            // The pause command wakes the loop, which finds the pause in the database and syncs nothing.
+            Assert.True((await ServiceTests.Send(service, new PipeRequest { Command = PipeCommands.Pause })).Ok);
+            var paused = (await Status(s => s.Companies.Single().NextRunUtc != loaded.NextRunUtc)).Companies.Single();
+            Assert.Equal((SyncState.Paused, null, loaded.LastSyncUtc), (paused.State, paused.NextRunUtc, paused.LastSyncUtc));
+        }
+        finally
+        {
+            await worker.StopAsync(CancellationToken.None);
+            ConnectionString.UseProductDatabase(() => null);
+        }
+    }
+
+    /// <summary>Reads until done says so, for at most a minute; the last read either way.</summary>
+    private static async Task<T> Until<T>(Func<Task<T>> read, Func<T, bool> done)
+    {
+        var last = await read();
+        for (var wait = System.Diagnostics.Stopwatch.StartNew(); !done(last) && wait.Elapsed < TimeSpan.FromSeconds(60); last = await read())
+            await Task.Delay(200);
+        return last;
+    }
+
     private static TallyXmlClient Tally(StandInTests.StandIn gateway) =>
         new(new TallyConnectionSettings { Url = gateway.Url, TimeoutSeconds = 60 });
 
@@ -191,10 +256,10 @@ public class DatabaseTests
     /// <summary>A database of the test's own on the stand-in, dropped afterwards.</summary>
     private sealed class Database : IDisposable
     {
-        private static readonly string Server = Environment.GetEnvironmentVariable("TALLYSYNC_TEST_SQL")
+        public static readonly string Server = Environment.GetEnvironmentVariable("TALLYSYNC_TEST_SQL")
             ?? "Server=127.0.0.1,14333;User ID=sa;Password=stand-in;Encrypt=false";
 
-        public string ConnectionString { get; } =
+        public string ConnectionString { get; init; } =
             new SqlConnectionStringBuilder(Server) { InitialCatalog = "TS_Test" + Guid.NewGuid().ToString("N")[..12] }.ConnectionString;
 
         /// <summary>Created and migrated, as Add Tally configuration leaves it.</summary>

@@ -5,6 +5,8 @@ using Valralin.TallySync.Service;
 
 namespace Valralin.TallySync.Tests;
 
+/// <summary>Beside DatabaseTests, whose sync loop test points ConnectionString at its own database.</summary>
+[Collection("ConnectionString")]
 public class ServiceTests
 {
     // ---------------------------------------------------------------- signals
@@ -158,11 +160,15 @@ public class ServiceTests
     // ---------------------------------------------------------------- commands
 
     /// <summary>The service's singletons, joined as Program registers them.</summary>
-    internal static ServiceProvider Service(string apiBaseUrl = "http://127.0.0.1:9/")
+    internal static ServiceProvider Service(string apiBaseUrl = "http://127.0.0.1:9/", Action<ServiceOptions>? configure = null)
     {
         var services = new ServiceCollection();
         services.AddLogging();
-        services.Configure<ServiceOptions>(o => o.Auth.ApiBaseUrl = apiBaseUrl);
+        services.Configure<ServiceOptions>(o =>
+        {
+            o.Auth.ApiBaseUrl = apiBaseUrl;
+            configure?.Invoke(o);
+        });
         services.AddSingleton<ServiceStatus>();
         services.AddSingleton<SyncSignals>();
         services.AddSingleton<AuthManager>();

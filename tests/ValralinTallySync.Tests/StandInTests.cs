@@ -116,7 +116,7 @@ public class StandInTests
 
     private static Task<PipeResponse> Send(ServiceProvider service, PipeRequest request) => ServiceTests.Send(service, request);
 
-    private static PipeRequest Login(string email, string password) => new() { Command = PipeCommands.Login, Email = email, Password = password };
+    internal static PipeRequest Login(string email, string password) => new() { Command = PipeCommands.Login, Email = email, Password = password };
 
     private static async Task<bool> SignedIn(ServiceProvider service) =>
         (await Send(service, new PipeRequest { Command = PipeCommands.Status })).Status!.SignedIn;
