@@ -18,7 +18,8 @@ need() {
 
 # Wine's output goes to files: through a pipe or $(...) it hangs until Wine's background processes end.
 prefix() {
-    need wine wine64
+    # fonts-wine holds Wine's own Tahoma, which --no-install-recommends would leave out.
+    need wine wine64 fonts-wine
     if [ ! -f "$WINEPREFIX/system.reg" ]; then
         # No Mono or Gecko install prompts at set-up: the programs are self-contained .NET (which
         # needs mscoree itself, so this is for wineboot only).

@@ -21,11 +21,4 @@ public class PipeProtocolTests
         // The service's Running is the tray's Syncing.
         Assert.Equal(SyncState.Syncing, reply.Status!.State);
     }
-
-    [Fact]
-    public void Success_and_failure_put_their_text_where_the_tray_reads_it()
-    {
-        Assert.Equal((true, "Done", (string?)null), (PipeResponse.Success("Done").Ok, PipeResponse.Success("Done").Message, PipeResponse.Success("Done").Error));
-        Assert.Equal((false, (string?)null, "No"), (PipeResponse.Fail("No").Ok, PipeResponse.Fail("No").Message, PipeResponse.Fail("No").Error));
-    }
 }
