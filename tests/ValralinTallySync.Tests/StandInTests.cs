@@ -233,7 +233,7 @@ public class StandInTests
                     http.GetAsync(Url).GetAwaiter().GetResult().Dispose();
                     return;
                 }
-                catch (HttpRequestException) when (!_process.HasExited && wait.Elapsed < TimeSpan.FromSeconds(30))
+                catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException && !_process.HasExited && wait.Elapsed < TimeSpan.FromSeconds(30))
                 {
                 }
                 catch (Exception ex)
