@@ -165,7 +165,8 @@ public sealed class AuthClient
                     if (trimmed.Length <= 300 && !trimmed.Contains('<') && !trimmed.StartsWith('{') && !trimmed.StartsWith('['))
                         plain = trimmed.Trim('"');
                     // Clone gives an element that does not depend on the JsonDocument.
-                    root = JsonDocument.Parse(text).RootElement.Clone();
+                    using var document = JsonDocument.Parse(text);
+                    root = document.RootElement.Clone();
                 }
             }
             catch (JsonException)

@@ -131,7 +131,7 @@ public sealed class DatabaseOptions
             User = "<database-user>";
             Password = "<database-password>";
             Encrypt = true;
-            TrustServerCertificate = true;
+            TrustServerCertificate = false;
             NamePrefix = "Tally_";
 
             var encoded = typeof(DatabaseOptions).Assembly
@@ -149,7 +149,7 @@ public sealed class DatabaseOptions
                 throw new InvalidOperationException("This build's database settings are incomplete (Server and User are required).");
 
             Encrypt = Flag("Encrypt", true);
-            TrustServerCertificate = Flag("TrustServerCertificate", true);
+            TrustServerCertificate = Flag("TrustServerCertificate", false);
             var prefix = Text("NamePrefix");
             if (prefix.Length > 0)
                 NamePrefix = prefix;

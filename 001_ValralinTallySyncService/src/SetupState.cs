@@ -123,7 +123,11 @@ public sealed class SetupState
         lock (_gate)
         {
             var agentId = _auth.Session?.CompanyId;
-            var enrolled = agentId is not null && _file.Records.ContainsKey(agentId);
+            // The record is read again under the lock, so a change made since it was read above,
+            // or another session's record, is never overwritten with a stale copy.
+            var enrolled = agentId is not null && _file.Records.TryGetValue(agentId, out record!);
+            if (enrolled && record.Companies is { } stored)
+                return stored.Where(c => !string.IsNullOrWhiteSpace(c.Name)).ToList();
             // The flag covers the whole file, so only the first enrolled agent to ask takes the
             // settings-file list; agents asking later get an empty list.
             if (!enrolled || _file.SettingsListTakenOver)

@@ -189,6 +189,8 @@ public class DatabaseTests
         Assert.True((await ServiceTests.Send(service, StandInTests.Login(email, "Sample-Pass-1"))).Ok);
         var target = service.GetRequiredService<DatabaseTarget>();
         using var db = new Database { ConnectionString = target.Build()! };
+        // Unless the settings say otherwise, the server's certificate is checked.
+        Assert.False(new SqlConnectionStringBuilder(db.ConnectionString).TrustServerCertificate);
         // The setup file outlives the test: this account starts from a blank record.
         var setup = service.GetRequiredService<SetupState>();
         setup.Update(_ => new SetupRecord());
