@@ -1,3 +1,5 @@
+using FluentMigrator.Runner;
+using FluentMigrator.Runner.Processors;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.DependencyInjection;
 using Valralin.TallySync.Core;
@@ -22,7 +24,7 @@ public class DatabaseTests
     private static readonly DateOnly BooksTo = new(2025, 3, 31);
 
     [Fact]
-    public async Task Add_Tally_configuration_creates_and_migrates_the_database_and_a_second_run_changes_nothing()
+    public async Task Add_Tally_configuration_creates_and_migrates_the_database_a_second_run_changes_nothing_and_a_rollback_undoes_it()
     {
         using var db = new Database();
         const string shape = """
@@ -39,6 +41,13 @@ public class DatabaseTests
         await DatabaseCreator.EnsureDatabaseAsync(db.ConnectionString, default);
         DatabaseMigrator.MigrateUp(db.ConnectionString);
         Assert.Equal(first, await db.RowAsync(shape));
+
+        // A rollback to the schemas alone builds every migration's Down (previewed: the stand-in runs no DROP).
+        using var rollback = new ServiceCollection().AddFluentMigratorCore()
+            .ConfigureRunner(r => r.AddSqlServer().WithGlobalConnectionString(db.ConnectionString).ScanIn(typeof(DatabaseMigrator).Assembly).For.Migrations())
+            .Configure<ProcessorOptions>(o => o.PreviewOnly = true).BuildServiceProvider(false);
+        using var scope = rollback.CreateScope();
+        scope.ServiceProvider.GetRequiredService<IMigrationRunner>().MigrateDown(2026110301);
     }
 
     [Fact]
@@ -111,6 +120,25 @@ public class DatabaseTests
                    (SELECT LastAlterId FROM ctl.SyncWatermark WHERE Entity = N'Voucher');
             """));
         Assert.Equal(SyncOutcome.NoChange, (await new IncrementalSync(tally, db.ConnectionString, _ => { }).SyncOnceAsync(Company)).Outcome);
+    }
+
+    [Fact]
+    public async Task A_reload_of_a_later_period_takes_a_voucher_redated_into_it_once()
+    {
+        using var db = await Database.MigratedAsync();
+        using var gateway = StandInTests.StandIn.TallyGateway();
+        using var tally = Tally(gateway);
+        await new FullLoader(tally, db.ConnectionString, _ => { }).RunAsync(Company, BooksFrom, BooksTo);
+
+        // In "Tally": V0002, loaded in the first year, is redated into the second.
+        Edit(Path.Combine(gateway.Data!, "SampleTraders"), "Voucher.tsv", (h, rows) =>
+            (rows.Single(r => r[0] == "V0002")[h["Date"]], rows.Single(r => r[0] == "V0002")[h["AlterID"]]) = ("2024-05-10", "201"));
+        await new FullLoader(tally, db.ConnectionString, _ => { }).RunAsync(Company, new DateOnly(2024, 4, 1), BooksTo);
+
+        Assert.Equal(new object?[] { 1, 32, 84 }, await db.RowAsync("""
+            SELECT (SELECT COUNT(*) FROM core.Voucher WHERE TallyGuid = N'V0002' AND [Date] = '2024-05-10'),
+                   (SELECT COUNT(*) FROM core.Voucher), (SELECT COUNT(*) FROM core.VoucherLedgerEntry);
+            """));
     }
 
     [Fact]

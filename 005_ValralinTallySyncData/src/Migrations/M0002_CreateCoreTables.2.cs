@@ -1,16 +1,27 @@
 using FluentMigrator;
 using FluentMigrator.Builders.Execute;
+using FluentMigrator.Expressions;
+using FluentMigrator.Infrastructure;
 
 namespace Valralin.TallySync.Data.Migrations;
 
 /// <summary>
 /// The rest of migration 2026110302: dbo.Items and dbo.SyncLog, created at the end of its Up.
-/// Raw SQL cannot be reversed automatically, so these tables are not dropped by a rollback.
+/// Raw SQL cannot be reversed automatically, so a rollback drops these two tables first.
 /// </summary>
 public sealed partial class M0002_CreateCoreTables
 {
     // AutoReversingMigration offers no Execute of its own.
     private IExecuteExpressionRoot Execute => IfDatabase(_ => true).Execute;
+
+    /// <summary>Down as AutoReversingMigration builds it, the Create calls undone in reverse order, with the raw
+    /// SQL undone by dropping dbo.SyncLog and dbo.Items (their indexes go with them) before the rest.</summary>
+    public override void GetDownExpressions(IMigrationContext context)
+    {
+        GetUpExpressions(context);
+        context.Expressions = context.Expressions.Where(e => e is not ExecuteSqlStatementExpression).Select(e => e.Reverse()).Reverse()
+            .Prepend(new ExecuteSqlStatementExpression { SqlStatement = "DROP TABLE dbo.SyncLog;\nDROP TABLE dbo.Items;" }).ToList();
+    }
 
     private void CreateItemsAndSyncLog()
     {
