@@ -252,10 +252,18 @@ public sealed class FullLoader
                 await tx.DisposeAsync();
             }
 
-            // Staging is cleared after the commit.
-            await StagingWriter.ClearAsync(connection, loadOrder, loadBatchId, ct);
+            // Staging is cleared after the commit. A failure from here on is a warning, not a
+            // failed run: core data and sync state are already committed.
+            try
+            {
+                await StagingWriter.ClearAsync(connection, loadOrder, loadBatchId, ct);
 
-            await gst.UpdateCompanyGstinAsync(connection, companyName, companyId, ct);
+                await gst.UpdateCompanyGstinAsync(connection, companyName, companyId, ct);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                _log($"  WARNING clean-up after the commit failed: {ex.Message}");
+            }
 
             await FinishRunAsync(connection, runId, "Succeeded", totalLoaded, null, ct);
             _log($"Loaded {totalLoaded} rows into core.");

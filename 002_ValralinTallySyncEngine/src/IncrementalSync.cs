@@ -90,6 +90,7 @@ public sealed class IncrementalSync
 
         int companyId = state.CompanyId;
         var previousMarks = await ReadWatermarksAsync(c, companyId, ct);
+        var startedAt = DateTime.UtcNow;
         // Written outside the transaction, so the run row survives a rollback and can be marked
         // Failed.
         long runId = await StartRunAsync(c, companyId, fullDeleteCheck ? "DeleteCheck" : "Sync", ct);
@@ -422,8 +423,9 @@ public sealed class IncrementalSync
                     await LoadCoveredDatesAsync(c, sqlTx, changedDateCounts, ct);
 
                     // A voucher missing from stg.VoucherIds is deleted only under one of two
-                    // guards. Inside the window it needs a non-empty identity list for this batch,
-                    // so an empty Tally reply cannot wipe the window. On a count-mismatch date the
+                    // guards. Inside the window it needs a non-empty identity list for the window
+                    // (identities dated in it; a mismatched date lies before it), so an empty
+                    // Tally reply cannot wipe the window. On a count-mismatch date the
                     // fetched identities for that date must number exactly Tally's own count. When
                     // windowFrom is DateOnly.MaxValue the first branch never matches.
                     n.VouchersDeleted = await ExecAsync(c, sqlTx, """
@@ -432,7 +434,8 @@ public sealed class IncrementalSync
                           AND NOT EXISTS (SELECT 1 FROM stg.VoucherIds i WHERE i.LoadBatchId = @LoadBatchId AND LTRIM(RTRIM(i.TallyGuid)) = v.TallyGuid)
                           AND (
                                 -- window from the earliest changed voucher: only if a non-empty identity list was fetched for it
-                                (v.[Date] >= @WindowFrom AND EXISTS (SELECT 1 FROM stg.VoucherIds i WHERE i.LoadBatchId = @LoadBatchId))
+                                (v.[Date] >= @WindowFrom AND EXISTS (SELECT 1 FROM stg.VoucherIds i WHERE i.LoadBatchId = @LoadBatchId
+                                                                     AND TRY_CONVERT(date, NULLIF(LTRIM(RTRIM(i.[Date])), N''), 23) >= @WindowFrom))
                                 -- count-mismatch dates: only if the fetched list has exactly as many vouchers as Tally's count
                              OR v.[Date] IN (
                                     SELECT c.[Date] FROM #covered c
@@ -482,7 +485,7 @@ public sealed class IncrementalSync
                     markCmd.Parameters.AddWithValue("@CompanyId", companyId);
                     markCmd.Parameters.AddWithValue("@AltMstId", altMst);
                     markCmd.Parameters.AddWithValue("@AltVchId", altVch);
-                    markCmd.Parameters.AddWithValue("@StartedAt", DateTime.UtcNow);
+                    markCmd.Parameters.AddWithValue("@StartedAt", startedAt);
                     await markCmd.ExecuteNonQueryAsync(ct);
                 }
                 finally
@@ -497,13 +500,21 @@ public sealed class IncrementalSync
             }
 
             // --- Staging is cleared after a successful sync -------------------
-            await StagingWriter.ClearAsync(c, stagedTables.Distinct(), batch, ct);
+            // The run is committed as Succeeded, so a failure from here on is a warning.
+            try
+            {
+                await StagingWriter.ClearAsync(c, stagedTables.Distinct(), batch, ct);
 
-            // --- Tax treatment ---------------------------------------------------
-            // Runs outside the merge transaction, so a failure here cannot roll
-            // back the day's data.
-            if (mastersChanged)
-                await ext.UpdateCompanyGstinAsync(c, companyName, companyId, ct);
+                // --- Tax treatment -----------------------------------------------
+                // Runs outside the merge transaction, so a failure here cannot roll
+                // back the day's data.
+                if (mastersChanged)
+                    await ext.UpdateCompanyGstinAsync(c, companyName, companyId, ct);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                _log($"  WARNING clean-up after the commit failed: {ex.Message}");
+            }
 
             // --- Snapshots: kept current only when something could have changed
             // historical data - a master or a voucher arrived, or a deletion changed

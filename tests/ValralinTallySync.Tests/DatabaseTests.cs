@@ -142,6 +142,32 @@ public class DatabaseTests
     }
 
     [Fact]
+    public async Task An_incremental_sync_keeps_a_voucher_dated_past_the_identity_window_while_a_mismatched_date_lists_others()
+    {
+        using var db = await Database.MigratedAsync();
+        using var gateway = StandInTests.StandIn.TallyGateway();
+        using var tally = Tally(gateway);
+        var books = Path.Combine(gateway.Data!, "SampleTraders");
+        // V0004 shares V0003's day, so that day still lists a voucher once V0003 is deleted.
+        Edit(books, "Voucher.tsv", (h, rows) => rows.Single(r => r[0] == "V0004")[h["Date"]] = "2023-05-18");
+        await new FullLoader(tally, db.ConnectionString, _ => { }).RunAsync(Company, BooksFrom, BooksTo);
+
+        // In "Tally": V0003 deleted, and V0101 added with a date years ahead, past every identity list.
+        DeleteVoucher(books, "V0003");
+        Edit(books, "Voucher.tsv", (h, rows) =>
+        {
+            var added = (string[])rows.Single(r => r[0] == "V0002").Clone();
+            (added[0], added[h["MasterID"]], added[h["AlterID"]], added[h["Date"]], added[h["VoucherNumber"]]) =
+                ("V0101", "301", "203", "2040-05-10", "R/100");
+            rows.Add(added);
+        });
+        var sync = await new IncrementalSync(tally, db.ConnectionString, _ => { }).SyncOnceAsync(Company);
+
+        Assert.Equal((1, 1), (sync.Counts!.VouchersNew, sync.Counts.VouchersDeleted));
+        Assert.Equal(1, await db.ScalarAsync("SELECT COUNT(*) FROM core.Voucher WHERE TallyGuid = N'V0101';"));
+    }
+
+    [Fact]
     public async Task The_full_delete_check_removes_a_voucher_Tally_deleted_without_moving_its_counters()
     {
         using var db = await Database.MigratedAsync();
