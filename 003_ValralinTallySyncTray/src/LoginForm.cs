@@ -98,7 +98,7 @@ internal sealed class LoginForm : Form
         SuspendLayout();
 
         // Crisp at the real Windows scale; the form is scaled with the display.
-        AutoScaleDimensions = new SizeF(104f, 104f);
+        AutoScaleDimensions = new SizeF(96f, 96f);
         AutoScaleMode = AutoScaleMode.Dpi;
 
         Ui.Apply(this);

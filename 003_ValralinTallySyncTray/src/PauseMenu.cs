@@ -19,7 +19,9 @@ internal static class PauseMenu
     /// </summary>
     public static void Fill(ToolStripItemCollection items, StatusDto? status, Run run)
     {
-        // The menu is rebuilt on every call, so old entries and their handlers are dropped first.
+        // The menu is rebuilt on every call, so old entries and their handlers are dropped, and
+        // disposed with their submenus, first.
+        foreach (var old in items.Cast<ToolStripItem>().ToList()) old.Dispose();
         items.Clear();
         var companies = status?.Companies ?? new List<CompanyStatusDto>();
         // With no company or only one, the periods sit at the top level and pause the whole
