@@ -8,7 +8,7 @@ source "$(dirname "$0")/wine-env.sh"
 case "${1:-}" in
 start)
     prefix
-    publish 003_ValralinTallySyncTray tray
+    publish src/Valralin.TallySync.Tray tray
     display
     wine "$run/tray/Valralin.TallySync.Tray.exe" >"$run/tray.log" 2>&1 &
     echo $! >"$run/tray.pid"
