@@ -8,7 +8,7 @@ source "$(dirname "$0")/wine-env.sh"
 case "${1:-}" in
 start)
     prefix
-    publish 001_ValralinTallySyncService service
+    publish src/Valralin.TallySync.Service service
     mkdir -p "$programdata"
     # The stand-ins' settings (the SQL Server stand-in as the database, encryption off), on the first start.
     cp -n "$root/stubs/appsettings.json" "$programdata/appsettings.json"
