@@ -65,7 +65,7 @@ public sealed class DatabaseTarget
             InitialCatalog = name,
             UserID = db.User,
             Password = db.Password,
-            Encrypt = (Microsoft.Data.SqlClient.SqlConnectionEncryptOption)db.Encrypt,
+            Encrypt = db.Encrypt,
             TrustServerCertificate = db.TrustServerCertificate,
             ConnectTimeout = 30,
             ApplicationName = "Valralin TallySync"
