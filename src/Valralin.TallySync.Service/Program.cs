@@ -95,7 +95,7 @@ internal class Program
                 options.ShutdownTimeout = TimeSpan.FromSeconds(60);
             });
 
-            builder.Services.Configure<ServiceOptions>(builder.Configuration.GetSection("TallySync"));
+            builder.Services.Configure<ServiceOptions>(builder.Configuration.GetSection(ServiceOptions.Section));
 
             builder.Services.AddSingleton<ServiceStatus>();
             builder.Services.AddSingleton<SyncSignals>();
