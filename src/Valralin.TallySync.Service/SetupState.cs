@@ -156,7 +156,7 @@ public sealed class SetupState
             var text = File.ReadAllText(FilePath);
             // An older single-record file has no Records property and reads here as an empty map.
             // A file with zero records also falls through to the older format.
-            if (JsonSerializer.Deserialize<SetupFile>(text) is { Records.Count: > 0 } v3) return v3;
+            if (JsonSerializer.Deserialize<SetupFile>(text) is { Records.Count: > 0 } setupFile) return setupFile;
 
             // An older file held a single setup record: carry its enrollment over.
             var legacy = JsonSerializer.Deserialize<SetupRecord>(text);
