@@ -171,7 +171,7 @@ internal sealed class LoginForm : Form
             // heights and the frame size are in final pixels. Focus goes to the password box when
             // the email is already filled in.
             FitHeight();
-            (_email.Text.Length == 0 ? (Control)_email : _password).Focus();
+            (_email.Text.Length == 0 ? _email : _password).Focus();
         };
     }
 
