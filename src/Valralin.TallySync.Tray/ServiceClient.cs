@@ -38,7 +38,7 @@ internal static class ServiceClient
         // Throws rather than returning null, so callers never see an empty status.
         if (response.Status is null)
             throw new ServiceUnavailableException(response.Error ?? "The service sent no status.");
-        return response.Status!;
+        return response.Status;
     }
 
     /// <summary>Full response so callers can react to it.</summary>
