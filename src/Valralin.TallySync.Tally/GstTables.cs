@@ -141,8 +141,8 @@ public static class GstTables
     private static TaxLine ReadLine(string[] r)
     {
         Rates rates = ReadRates(r, 6, RateSlots);
-        string nature = r[3].Trim();
-        if (nature.Length == 0 && !rates.Any)
+        string hsn = r[3].Trim();
+        if (hsn.Length == 0 && !rates.Any)
         {
             // A line with neither an HSN in column 3 nor a non-zero rate yields no row.
             return null;
@@ -152,7 +152,7 @@ public static class GstTables
         // A non-zero overridden value replaces the amount and takes the amount's sign: amount -500
         // with override 450 gives -450.
         decimal customs = adValorem is { } overridden && overridden != 0m ? Math.Abs(overridden) * (value < 0m ? -1 : 1) : value;
-        return new TaxLine(r[1].Trim(), nature, customs, rates);
+        return new TaxLine(r[1].Trim(), hsn, customs, rates);
     }
 
     /// <summary>One head's charge split across the lines, by each line's share of the
