@@ -148,11 +148,11 @@ public static class GstTables
             return null;
         }
         decimal value = Number(r[2]) ?? 0m;
-        decimal? adValorem = r[4].Trim() == "1" ? Number(r[5]) : null;
+        decimal? overriddenValue = r[4].Trim() == "1" ? Number(r[5]) : null;
         // A non-zero overridden value replaces the amount and takes the amount's sign: amount -500
         // with override 450 gives -450.
-        decimal customs = adValorem is { } overridden && overridden != 0m ? Math.Abs(overridden) * (value < 0m ? -1 : 1) : value;
-        return new TaxLine(r[1].Trim(), hsn, customs, rates);
+        decimal taxable = overriddenValue is { } overridden && overridden != 0m ? Math.Abs(overridden) * (value < 0m ? -1 : 1) : value;
+        return new TaxLine(r[1].Trim(), hsn, taxable, rates);
     }
 
     /// <summary>One head's charge split across the lines, by each line's share of the
