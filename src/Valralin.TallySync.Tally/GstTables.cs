@@ -101,8 +101,8 @@ public static class GstTables
             bool isParty = row[17].Trim() == "1";
             // Column 18 is the StockLines count, so ledger entries that carry inventory
             // allocations are left to the inventory walk.
-            bool isTax = (Number(row[18]) ?? 0m) > 0m;
-            if (isParty || isTax)
+            bool hasStockLines = (Number(row[18]) ?? 0m) > 0m;
+            if (isParty || hasStockLines)
             {
                 continue;
             }
