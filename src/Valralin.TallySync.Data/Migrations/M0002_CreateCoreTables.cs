@@ -8,12 +8,12 @@ namespace Valralin.TallySync.Data.Migrations;
 /// <c>core.*</c> schema serving every company, with <c>CompanyId</c> on every sync table.
 /// <para>Per-column provenance: where every field comes from (flat master field / const /
 /// derived / I/O / curated-XML collection / deferred), per object type, lives in
-/// <c>Tally-System-Definitions/docs/tabular-data-spec.md</c>. Spec ↔ migration ↔ the Task #7
+/// <c>Tally-System-Definitions/docs/tabular-data-spec.md</c>. Spec ↔ migration ↔ the
 /// XRefs jump tables are mirrored — change all three together.</para>
 /// <para>Idempotency / timeline-management: every sync table is <b>upsert-by-(CompanyId,
 /// TallyGuid)</b> — never blind append. ALTER-ID diffing at the Tally customer decides which
 /// records transfer; the system upserts (refreshed rows re-stamp <c>SyncedAt</c>). This is the
-/// fix for the Phase-1 duplication bug.</para>
+/// fix for the duplication bug.</para>
 /// </summary>
 [Migration(2026110302L, "Create core tables")]
 public sealed partial class M0002_CreateCoreTables : AutoReversingMigration
@@ -37,7 +37,6 @@ public sealed partial class M0002_CreateCoreTables : AutoReversingMigration
 
         Create.Table("Company").InSchema("core")
             .WithColumn("CompanyId").AsInt32().NotNullable().PrimaryKey("PK_core_Company").Identity()
-                                                       // M1 C1 — #companyid
             .WithColumn("TallyGuid").AsString(100).NotNullable()        // COMPANY.GUID
             .WithColumn("Name").AsString(256).NotNullable()             // COMPANY.NAME
             .WithColumn("BooksFrom").AsDate().Nullable()                // COMPANY.BOOKSFROM
@@ -57,10 +56,10 @@ public sealed partial class M0002_CreateCoreTables : AutoReversingMigration
         Create.Index("UX_core_Company_Name").OnTable("Company").InSchema("core")
             .OnColumn("Name").Ascending().WithOptions().Unique();
 
-        // ── AccountGroup ──────────────────────────────────────────── TallyEntityType + xref · xref: see Tally-System-Definitions
+        // ── AccountGroup ──────────────────────────────────────────── TallyEntityType
         Create.Table("AccountGroup").InSchema("core")
-            .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_AccountGroup").Identity()        // #accountgroupid
-            .WithColumn("CompanyId").AsInt32().NotNullable().ForeignKey("FK_core_AccountGroup_CompanyId", "core", "Company", "CompanyId") // #companyid
+            .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_AccountGroup").Identity()
+            .WithColumn("CompanyId").AsInt32().NotNullable().ForeignKey("FK_core_AccountGroup_CompanyId", "core", "Company", "CompanyId")
             .WithColumn("TallyGuid").AsString(100).NotNullable()        // _masters.GROUP.GUID
             .WithColumn("MasterId").AsInt64().NotNullable()             // _masters.GROUP.MASTERID
             .WithColumn("AlterId").AsInt64().NotNullable()              // _masters.GROUP.ALTERID
@@ -78,18 +77,18 @@ public sealed partial class M0002_CreateCoreTables : AutoReversingMigration
         // updated instead. SyncedAt's default fires on insert only; an update sets it explicitly
         // to re-stamp the row.
         Create.Index("UX_core_AccountGroup_CompanyId_TallyGuid").OnTable("AccountGroup").InSchema("core")
-            .OnColumn("CompanyId").Ascending().OnColumn("TallyGuid").Ascending().WithOptions().Unique(); // idempotent upsert key (#companyid + GUID)
-        // AlterId is the PUSH cursor (xref AlterId cursor note), not a natural key — pull-side only.
+            .OnColumn("CompanyId").Ascending().OnColumn("TallyGuid").Ascending().WithOptions().Unique(); // idempotent upsert key (CompanyId + GUID)
+        // AlterId is the PUSH cursor, not a natural key — pull-side only.
         Create.Index("IX_core_AccountGroup_CompanyId_Name").OnTable("AccountGroup").InSchema("core").OnColumn("CompanyId").Ascending().OnColumn("Name").Ascending();
         // This index is non-unique. It lets a per-company query find the highest AlterId, or the
         // rows above a given one, with a range seek. For example, with AlterIds 10, 42 and 57
         // stored for a company, asking for rows above 42 reads only the row with 57.
         Create.Index("IX_core_AccountGroup_CompanyId_AlterId").OnTable("AccountGroup").InSchema("core").OnColumn("CompanyId").Ascending().OnColumn("AlterId").Ascending();
 
-        // ── Ledger ───────────────────────────────────────────────── ledger masters · xref: see Tally-System-Definitions
+        // ── Ledger ───────────────────────────────────────────────── ledger masters
         Create.Table("Ledger").InSchema("core")
-            .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_Ledger").Identity()              // #ledgerid
-            .WithColumn("CompanyId").AsInt32().NotNullable().ForeignKey("FK_core_Ledger_CompanyId", "core", "Company", "CompanyId") // #companyid
+            .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_Ledger").Identity()
+            .WithColumn("CompanyId").AsInt32().NotNullable().ForeignKey("FK_core_Ledger_CompanyId", "core", "Company", "CompanyId")
             .WithColumn("TallyGuid").AsString(100).NotNullable()        // _masters.LEDGER.GUID
             .WithColumn("MasterId").AsInt64().NotNullable()             // _masters.LEDGER.MASTERID
             .WithColumn("AlterId").AsInt64().NotNullable()              // _masters.LEDGER.ALTERID
@@ -112,16 +111,16 @@ public sealed partial class M0002_CreateCoreTables : AutoReversingMigration
         // bills refer to a ledger by its Name, not by this Id. OpeningBalance has no default, so
         // every insert has to supply it.
         Create.Index("UX_core_Ledger_CompanyId_TallyGuid").OnTable("Ledger").InSchema("core")
-            .OnColumn("CompanyId").Ascending().OnColumn("TallyGuid").Ascending().WithOptions().Unique(); // idempotent upsert key (#companyid + GUID)
-        // AlterId is the PUSH cursor (xref AlterId cursor note), not a natural key — pull-side only.
+            .OnColumn("CompanyId").Ascending().OnColumn("TallyGuid").Ascending().WithOptions().Unique(); // idempotent upsert key (CompanyId + GUID)
+        // AlterId is the PUSH cursor, not a natural key — pull-side only.
         Create.Index("IX_core_Ledger_CompanyId_Name").OnTable("Ledger").InSchema("core").OnColumn("CompanyId").Ascending().OnColumn("Name").Ascending();
         // Per-company AlterId cursor, as for AccountGroup.
         Create.Index("IX_core_Ledger_CompanyId_AlterId").OnTable("Ledger").InSchema("core").OnColumn("CompanyId").Ascending().OnColumn("AlterId").Ascending();
 
-        // ── VoucherType ────────────────────────────────────────────────── masters · xref: see Tally-System-Definitions
+        // ── VoucherType ────────────────────────────────────────────────── masters
         Create.Table("VoucherType").InSchema("core")
-            .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_VoucherType").Identity()            // #vouchertypeid
-            .WithColumn("CompanyId").AsInt32().NotNullable().ForeignKey("FK_core_VoucherType_CompanyId", "core", "Company", "CompanyId") // #companyid
+            .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_VoucherType").Identity()
+            .WithColumn("CompanyId").AsInt32().NotNullable().ForeignKey("FK_core_VoucherType_CompanyId", "core", "Company", "CompanyId")
             .WithColumn("TallyGuid").AsString(100).NotNullable()        // _masters.VOUCHERTYPE.GUID
             .WithColumn("MasterId").AsInt64().NotNullable()             // _masters.VOUCHERTYPE.MASTERID
             .WithColumn("AlterId").AsInt64().NotNullable()              // _masters.VOUCHERTYPE.ALTERID
@@ -134,16 +133,16 @@ public sealed partial class M0002_CreateCoreTables : AutoReversingMigration
 
         // This is the upsert key for voucher types. Vouchers hold VoucherTypeName, not this Id.
         Create.Index("UX_core_VoucherType_CompanyId_TallyGuid").OnTable("VoucherType").InSchema("core")
-            .OnColumn("CompanyId").Ascending().OnColumn("TallyGuid").Ascending().WithOptions().Unique(); // idempotent upsert key (#companyid + GUID)
-        // AlterId is the PUSH cursor (xref AlterId cursor note), not a natural key — pull-side only.
+            .OnColumn("CompanyId").Ascending().OnColumn("TallyGuid").Ascending().WithOptions().Unique(); // idempotent upsert key (CompanyId + GUID)
+        // AlterId is the PUSH cursor, not a natural key — pull-side only.
         Create.Index("IX_core_VoucherType_CompanyId_Name").OnTable("VoucherType").InSchema("core").OnColumn("CompanyId").Ascending().OnColumn("Name").Ascending();
         // Per-company AlterId cursor, as for AccountGroup.
         Create.Index("IX_core_VoucherType_CompanyId_AlterId").OnTable("VoucherType").InSchema("core").OnColumn("CompanyId").Ascending().OnColumn("AlterId").Ascending();
 
-        // ── Currency ──────────────────────────────────────────────── masters · xref: see Tally-System-Definitions
+        // ── Currency ──────────────────────────────────────────────── masters
         Create.Table("Currency").InSchema("core")
-            .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_Currency").Identity()              // #currencyid
-            .WithColumn("CompanyId").AsInt32().NotNullable().ForeignKey("FK_core_Currency_CompanyId", "core", "Company", "CompanyId") // #companyid
+            .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_Currency").Identity()
+            .WithColumn("CompanyId").AsInt32().NotNullable().ForeignKey("FK_core_Currency_CompanyId", "core", "Company", "CompanyId")
             .WithColumn("TallyGuid").AsString(100).NotNullable()        // _masters.CURRENCY.GUID
             .WithColumn("MasterId").AsInt64().NotNullable()             // _masters.CURRENCY.MASTERID
             .WithColumn("AlterId").AsInt64().NotNullable()              // _masters.CURRENCY.ALTERID
@@ -156,16 +155,16 @@ public sealed partial class M0002_CreateCoreTables : AutoReversingMigration
         // This is the upsert key for currencies. Voucher ledger lines hold a currency string, not
         // this Id.
         Create.Index("UX_core_Currency_CompanyId_TallyGuid").OnTable("Currency").InSchema("core")
-            .OnColumn("CompanyId").Ascending().OnColumn("TallyGuid").Ascending().WithOptions().Unique(); // idempotent upsert key (#companyid + GUID)
-        // AlterId is the PUSH cursor (xref AlterId cursor note), not a natural key — pull-side only.
+            .OnColumn("CompanyId").Ascending().OnColumn("TallyGuid").Ascending().WithOptions().Unique(); // idempotent upsert key (CompanyId + GUID)
+        // AlterId is the PUSH cursor, not a natural key — pull-side only.
         Create.Index("IX_core_Currency_CompanyId_Name").OnTable("Currency").InSchema("core").OnColumn("CompanyId").Ascending().OnColumn("Name").Ascending();
         // Per-company AlterId cursor, as for AccountGroup.
         Create.Index("IX_core_Currency_CompanyId_AlterId").OnTable("Currency").InSchema("core").OnColumn("CompanyId").Ascending().OnColumn("AlterId").Ascending();
 
-        // ── CostCategory ──────────────────────────────────────────── masters · xref: see Tally-System-Definitions
+        // ── CostCategory ──────────────────────────────────────────── masters
         Create.Table("CostCategory").InSchema("core")
-            .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_CostCategory").Identity()         // #costcategoryid
-            .WithColumn("CompanyId").AsInt32().NotNullable().ForeignKey("FK_core_CostCategory_CompanyId", "core", "Company", "CompanyId") // #companyid
+            .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_CostCategory").Identity()
+            .WithColumn("CompanyId").AsInt32().NotNullable().ForeignKey("FK_core_CostCategory_CompanyId", "core", "Company", "CompanyId")
             .WithColumn("TallyGuid").AsString(100).NotNullable()        // _masters.CATEGORY.GUID
             .WithColumn("MasterId").AsInt64().NotNullable()             // _masters.CATEGORY.MASTERID
             .WithColumn("AlterId").AsInt64().NotNullable()              // _masters.CATEGORY.ALTERID
@@ -175,16 +174,16 @@ public sealed partial class M0002_CreateCoreTables : AutoReversingMigration
         // This is the upsert key for cost categories. CostCentre and CostCentreAllocation rows
         // carry the category by name.
         Create.Index("UX_core_CostCategory_CompanyId_TallyGuid").OnTable("CostCategory").InSchema("core")
-            .OnColumn("CompanyId").Ascending().OnColumn("TallyGuid").Ascending().WithOptions().Unique(); // idempotent upsert key (#companyid + GUID)
-        // AlterId is the PUSH cursor (xref AlterId cursor note), not a natural key — pull-side only.
+            .OnColumn("CompanyId").Ascending().OnColumn("TallyGuid").Ascending().WithOptions().Unique(); // idempotent upsert key (CompanyId + GUID)
+        // AlterId is the PUSH cursor, not a natural key — pull-side only.
         Create.Index("IX_core_CostCategory_CompanyId_Name").OnTable("CostCategory").InSchema("core").OnColumn("CompanyId").Ascending().OnColumn("Name").Ascending();
         // Per-company AlterId cursor, as for AccountGroup.
         Create.Index("IX_core_CostCategory_CompanyId_AlterId").OnTable("CostCategory").InSchema("core").OnColumn("CompanyId").Ascending().OnColumn("AlterId").Ascending();
 
-        // ── CostCentre ────────────────────────────────────────────── masters + category · xref: masters
+        // ── CostCentre ────────────────────────────────────────────── masters + category
         Create.Table("CostCentre").InSchema("core")
-            .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_CostCentre").Identity()           // #costcentreid
-            .WithColumn("CompanyId").AsInt32().NotNullable().ForeignKey("FK_core_CostCentre_CompanyId", "core", "Company", "CompanyId") // #companyid
+            .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_CostCentre").Identity()
+            .WithColumn("CompanyId").AsInt32().NotNullable().ForeignKey("FK_core_CostCentre_CompanyId", "core", "Company", "CompanyId")
             .WithColumn("TallyGuid").AsString(100).NotNullable()        // _masters.COSTCENTRE.GUID
             .WithColumn("MasterId").AsInt64().NotNullable()             // _masters.COSTCENTRE.MASTERID
             .WithColumn("AlterId").AsInt64().NotNullable()              // _masters.COSTCENTRE.ALTERID
@@ -196,16 +195,16 @@ public sealed partial class M0002_CreateCoreTables : AutoReversingMigration
         // This is the upsert key for cost centres. Allocation rows name the centre rather than
         // pointing at this Id.
         Create.Index("UX_core_CostCentre_CompanyId_TallyGuid").OnTable("CostCentre").InSchema("core")
-            .OnColumn("CompanyId").Ascending().OnColumn("TallyGuid").Ascending().WithOptions().Unique(); // idempotent upsert key (#companyid + GUID)
-        // AlterId is the PUSH cursor (xref AlterId cursor note), not a natural key — pull-side only.
+            .OnColumn("CompanyId").Ascending().OnColumn("TallyGuid").Ascending().WithOptions().Unique(); // idempotent upsert key (CompanyId + GUID)
+        // AlterId is the PUSH cursor, not a natural key — pull-side only.
         Create.Index("IX_core_CostCentre_CompanyId_Name").OnTable("CostCentre").InSchema("core").OnColumn("CompanyId").Ascending().OnColumn("Name").Ascending();
         // Per-company AlterId cursor, as for AccountGroup.
         Create.Index("IX_core_CostCentre_CompanyId_AlterId").OnTable("CostCentre").InSchema("core").OnColumn("CompanyId").Ascending().OnColumn("AlterId").Ascending();
 
-        // ── Unit ──────────────────────── measurement units (kg/nos) — ROADMAP §4.5 stock enrichment ──
+        // ── Unit ──────────────────────── measurement units (kg/nos) ──
         Create.Table("Unit").InSchema("core")
-            .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_Unit").Identity()                  // #unitid
-            .WithColumn("CompanyId").AsInt32().NotNullable().ForeignKey("FK_core_Unit_CompanyId", "core", "Company", "CompanyId") // #companyid
+            .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_Unit").Identity()
+            .WithColumn("CompanyId").AsInt32().NotNullable().ForeignKey("FK_core_Unit_CompanyId", "core", "Company", "CompanyId")
             .WithColumn("TallyGuid").AsString(100).NotNullable()        // _masters.UNIT.GUID
             .WithColumn("MasterId").AsInt64().NotNullable()             // _masters.UNIT.MASTERID
             .WithColumn("AlterId").AsInt64().NotNullable()              // _masters.UNIT.ALTERID
@@ -219,7 +218,7 @@ public sealed partial class M0002_CreateCoreTables : AutoReversingMigration
 
         // This is the upsert key for units. Stock items and inventory lines hold unit names.
         Create.Index("UX_core_Unit_CompanyId_TallyGuid").OnTable("Unit").InSchema("core")
-            .OnColumn("CompanyId").Ascending().OnColumn("TallyGuid").Ascending().WithOptions().Unique(); // idempotent upsert key (#companyid + GUID)
+            .OnColumn("CompanyId").Ascending().OnColumn("TallyGuid").Ascending().WithOptions().Unique(); // idempotent upsert key (CompanyId + GUID)
         // This index is non-unique, so the schema accepts two rows with the same name in one
         // company. Name is nvarchar(256), which is 512 bytes; with the 4-byte CompanyId it stays
         // under SQL Server's 1,700-byte nonclustered key limit. Widening an indexed Name past 848
@@ -228,10 +227,10 @@ public sealed partial class M0002_CreateCoreTables : AutoReversingMigration
         // Per-company AlterId cursor, as for AccountGroup.
         Create.Index("IX_core_Unit_CompanyId_AlterId").OnTable("Unit").InSchema("core").OnColumn("CompanyId").Ascending().OnColumn("AlterId").Ascending();
 
-        // ── Godown ───────────────────────────── godown/warehouse masters (ROADMAP §4.5 stock) ──
+        // ── Godown ───────────────────────────── godown/warehouse masters ──
         Create.Table("Godown").InSchema("core")
-            .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_Godown").Identity()                // #godownid
-            .WithColumn("CompanyId").AsInt32().NotNullable().ForeignKey("FK_core_Godown_CompanyId", "core", "Company", "CompanyId") // #companyid
+            .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_Godown").Identity()
+            .WithColumn("CompanyId").AsInt32().NotNullable().ForeignKey("FK_core_Godown_CompanyId", "core", "Company", "CompanyId")
             .WithColumn("TallyGuid").AsString(100).NotNullable()        // _masters.GODOWN.GUID
             .WithColumn("MasterId").AsInt64().NotNullable()             // _masters.GODOWN.MASTERID
             .WithColumn("AlterId").AsInt64().NotNullable()              // _masters.GODOWN.ALTERID
@@ -242,16 +241,16 @@ public sealed partial class M0002_CreateCoreTables : AutoReversingMigration
         // This is the upsert key for godowns. Inventory and batch rows name the godown rather than
         // pointing at this Id.
         Create.Index("UX_core_Godown_CompanyId_TallyGuid").OnTable("Godown").InSchema("core")
-            .OnColumn("CompanyId").Ascending().OnColumn("TallyGuid").Ascending().WithOptions().Unique(); // idempotent upsert key (#companyid + GUID)
+            .OnColumn("CompanyId").Ascending().OnColumn("TallyGuid").Ascending().WithOptions().Unique(); // idempotent upsert key (CompanyId + GUID)
         // This index is non-unique; godown names are not enforced unique within a company.
         Create.Index("IX_core_Godown_CompanyId_Name").OnTable("Godown").InSchema("core").OnColumn("CompanyId").Ascending().OnColumn("Name").Ascending();
         // Per-company AlterId cursor, as for AccountGroup.
         Create.Index("IX_core_Godown_CompanyId_AlterId").OnTable("Godown").InSchema("core").OnColumn("CompanyId").Ascending().OnColumn("AlterId").Ascending();
 
-        // ── StockGroup ─────────────── inventory groupings (ROADMAP §4.5 stock enrichment) ──
+        // ── StockGroup ─────────────── inventory groupings ──
         Create.Table("StockGroup").InSchema("core")
-            .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_StockGroup").Identity()            // #stockgroupid
-            .WithColumn("CompanyId").AsInt32().NotNullable().ForeignKey("FK_core_StockGroup_CompanyId", "core", "Company", "CompanyId") // #companyid
+            .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_StockGroup").Identity()
+            .WithColumn("CompanyId").AsInt32().NotNullable().ForeignKey("FK_core_StockGroup_CompanyId", "core", "Company", "CompanyId")
             .WithColumn("TallyGuid").AsString(100).NotNullable()        // _masters.STOCKGROUP.GUID
             .WithColumn("MasterId").AsInt64().NotNullable()             // _masters.STOCKGROUP.MASTERID
             .WithColumn("AlterId").AsInt64().NotNullable()              // _masters.STOCKGROUP.ALTERID
@@ -262,16 +261,16 @@ public sealed partial class M0002_CreateCoreTables : AutoReversingMigration
         // This is the upsert key for stock groups. StockItem refers to its group through
         // StockGroupName.
         Create.Index("UX_core_StockGroup_CompanyId_TallyGuid").OnTable("StockGroup").InSchema("core")
-            .OnColumn("CompanyId").Ascending().OnColumn("TallyGuid").Ascending().WithOptions().Unique(); // idempotent upsert key (#companyid + GUID)
+            .OnColumn("CompanyId").Ascending().OnColumn("TallyGuid").Ascending().WithOptions().Unique(); // idempotent upsert key (CompanyId + GUID)
         // This index is non-unique; same key-size limit as the Unit name index.
         Create.Index("IX_core_StockGroup_CompanyId_Name").OnTable("StockGroup").InSchema("core").OnColumn("CompanyId").Ascending().OnColumn("Name").Ascending();
         // Per-company AlterId cursor, as for AccountGroup.
         Create.Index("IX_core_StockGroup_CompanyId_AlterId").OnTable("StockGroup").InSchema("core").OnColumn("CompanyId").Ascending().OnColumn("AlterId").Ascending();
 
-        // ── StockCategory ────────────────────────────────────── stock categories (ROADMAP §4.5 stock) ──
+        // ── StockCategory ────────────────────────────────────── stock categories ──
         Create.Table("StockCategory").InSchema("core")
-            .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_StockCategory").Identity()         // #stockcategoryid
-            .WithColumn("CompanyId").AsInt32().NotNullable().ForeignKey("FK_core_StockCategory_CompanyId", "core", "Company", "CompanyId") // #companyid
+            .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_StockCategory").Identity()
+            .WithColumn("CompanyId").AsInt32().NotNullable().ForeignKey("FK_core_StockCategory_CompanyId", "core", "Company", "CompanyId")
             .WithColumn("TallyGuid").AsString(100).NotNullable()        // _masters.STOCKCATEGORY.GUID
             .WithColumn("MasterId").AsInt64().NotNullable()             // _masters.STOCKCATEGORY.MASTERID
             .WithColumn("AlterId").AsInt64().NotNullable()              // _masters.STOCKCATEGORY.ALTERID
@@ -282,16 +281,16 @@ public sealed partial class M0002_CreateCoreTables : AutoReversingMigration
         // This is the upsert key for stock categories. StockItem refers to its category through
         // CategoryName.
         Create.Index("UX_core_StockCategory_CompanyId_TallyGuid").OnTable("StockCategory").InSchema("core")
-            .OnColumn("CompanyId").Ascending().OnColumn("TallyGuid").Ascending().WithOptions().Unique(); // idempotent upsert key (#companyid + GUID)
+            .OnColumn("CompanyId").Ascending().OnColumn("TallyGuid").Ascending().WithOptions().Unique(); // idempotent upsert key (CompanyId + GUID)
         // This index is non-unique; same key-size limit as the Unit name index.
         Create.Index("IX_core_StockCategory_CompanyId_Name").OnTable("StockCategory").InSchema("core").OnColumn("CompanyId").Ascending().OnColumn("Name").Ascending();
         // Per-company AlterId cursor, as for AccountGroup.
         Create.Index("IX_core_StockCategory_CompanyId_AlterId").OnTable("StockCategory").InSchema("core").OnColumn("CompanyId").Ascending().OnColumn("AlterId").Ascending();
 
-        // ── StockItem ─────────────────────────────────────────── _masters + opening balances · xref: see Tally-System-Definitions
+        // ── StockItem ─────────────────────────────────────────── _masters + opening balances
         Create.Table("StockItem").InSchema("core")
-            .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_StockItem").Identity()            // #stockitemid
-            .WithColumn("CompanyId").AsInt32().NotNullable().ForeignKey("FK_core_StockItem_CompanyId", "core", "Company", "CompanyId") // #companyid
+            .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_StockItem").Identity()
+            .WithColumn("CompanyId").AsInt32().NotNullable().ForeignKey("FK_core_StockItem_CompanyId", "core", "Company", "CompanyId")
             .WithColumn("TallyGuid").AsString(100).NotNullable()        // _masters.STOCKITEM.GUID
             .WithColumn("MasterId").AsInt64().NotNullable()             // _masters.STOCKITEM.MASTERID
             .WithColumn("AlterId").AsInt64().NotNullable()              // _masters.STOCKITEM.ALTERID
@@ -303,7 +302,7 @@ public sealed partial class M0002_CreateCoreTables : AutoReversingMigration
             .WithColumn("OpeningQty").AsDecimal(19, 4).NotNullable()    // accounting.stockitems.quantity
             .WithColumn("OpeningRate").AsDecimal(19, 6).NotNullable()   // accounting.stockitems.rate
             .WithColumn("OpeningValue").AsDecimal(19, 4).NotNullable()  // accounting.stockitems.amount
-            .WithColumn("Hsn").AsString(20).Nullable()                  // _collections.STOCKITEM.HSNCODE (curated XML → the _gstdetails.STOCKITEM DATE-evaluated path; over _masters.STOCKITEM.HSNCODE (xref))
+            .WithColumn("Hsn").AsString(20).Nullable()                  // _collections.STOCKITEM.HSNCODE (curated XML → the _gstdetails.STOCKITEM DATE-evaluated path; over _masters.STOCKITEM.HSNCODE)
             .WithColumn("Taxability").AsString(50).Nullable()           // _collections.STOCKITEM.TAXABILITY (curated XML → the _gstdetails path; over _masters.STOCKITEM.GSTTYPEOFSUPPLY)
             .WithColumn("SyncedAt").AsDateTime2().NotNullable().WithDefault(SystemMethods.CurrentUTCDateTime);
 
@@ -311,8 +310,8 @@ public sealed partial class M0002_CreateCoreTables : AutoReversingMigration
         // StockItemName. OpeningQty, OpeningRate and OpeningValue have no defaults, so every
         // insert has to supply all three.
         Create.Index("UX_core_StockItem_CompanyId_TallyGuid").OnTable("StockItem").InSchema("core")
-            .OnColumn("CompanyId").Ascending().OnColumn("TallyGuid").Ascending().WithOptions().Unique(); // idempotent upsert key (#companyid + GUID)
-        // AlterId is the PUSH cursor (xref AlterId cursor note), not a natural key — pull-side only.
+            .OnColumn("CompanyId").Ascending().OnColumn("TallyGuid").Ascending().WithOptions().Unique(); // idempotent upsert key (CompanyId + GUID)
+        // AlterId is the PUSH cursor, not a natural key — pull-side only.
         Create.Index("IX_core_StockItem_CompanyId_Name").OnTable("StockItem").InSchema("core").OnColumn("CompanyId").Ascending().OnColumn("Name").Ascending();
         // Per-company AlterId cursor, as for AccountGroup.
         Create.Index("IX_core_StockItem_CompanyId_AlterId").OnTable("StockItem").InSchema("core").OnColumn("CompanyId").Ascending().OnColumn("AlterId").Ascending();
@@ -322,8 +321,8 @@ public sealed partial class M0002_CreateCoreTables : AutoReversingMigration
         // first sync; a re-sync of the company's customer data should also re-seed (delete-then-insert).
 
         Create.Table("OpeningBill").InSchema("core")
-            .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_OpeningBill").Identity()            // #openingbillid
-            .WithColumn("CompanyId").AsInt32().NotNullable().ForeignKey("FK_core_OpeningBill_CompanyId", "core", "Company", "CompanyId") // #companyid
+            .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_OpeningBill").Identity()
+            .WithColumn("CompanyId").AsInt32().NotNullable().ForeignKey("FK_core_OpeningBill_CompanyId", "core", "Company", "CompanyId")
             .WithColumn("LedgerName").AsString(256).NotNullable()
             .WithColumn("BillName").AsString(256).NotNullable()
             .WithColumn("BillDate").AsDate().Nullable()
@@ -339,7 +338,7 @@ public sealed partial class M0002_CreateCoreTables : AutoReversingMigration
         // ── StockItemGstRate ─────────────── historical per-item GST rates (curated-XML collection) ──
         Create.Table("StockItemGstRate").InSchema("core")
             .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_StockItemGstRate").Identity()
-            .WithColumn("CompanyId").AsInt32().NotNullable().ForeignKey("FK_core_StockItemGstRate_CompanyId", "core", "Company", "CompanyId") // #companyid
+            .WithColumn("CompanyId").AsInt32().NotNullable().ForeignKey("FK_core_StockItemGstRate_CompanyId", "core", "Company", "CompanyId")
             .WithColumn("StockItemName").AsString(256).NotNullable()
             .WithColumn("ApplicableFrom").AsDate().NotNullable()
             .WithColumn("Hsn").AsString(20).Nullable()
@@ -362,16 +361,16 @@ public sealed partial class M0002_CreateCoreTables : AutoReversingMigration
         // 100-char GUID stays human-visible as TallyGuid (the unmodified Tally GUID is kept —
         // user-confirmed). No Alpha fields (no gap records in the customer's Tally yet).
 
-        // ── Voucher ──────────────────────────────────────────────── fact columns · xref: see Tally-System-Definitions
+        // ── Voucher ──────────────────────────────────────────────── fact columns
         Create.Table("Voucher").InSchema("core")
-            .WithColumn("VoucherId").AsInt64().NotNullable().PrimaryKey("PK_core_Voucher").Identity()        // #voucherid
-            .WithColumn("CompanyId").AsInt32().NotNullable().ForeignKey("FK_core_Voucher_CompanyId", "core", "Company", "CompanyId") // #companyid
+            .WithColumn("VoucherId").AsInt64().NotNullable().PrimaryKey("PK_core_Voucher").Identity()
+            .WithColumn("CompanyId").AsInt32().NotNullable().ForeignKey("FK_core_Voucher_CompanyId", "core", "Company", "CompanyId")
             .WithColumn("TallyGuid").AsString(100).NotNullable()        // _factvoucher.GUID (durable link; unmodified Tally GUID kept)
             .WithColumn("MasterId").AsInt64().NotNullable()             // _factvoucher.MASTERID
             .WithColumn("AlterId").AsInt64().NotNullable()              // _factvoucher.ALTERID
             .WithColumn("Date").AsDate().NotNullable()                  // VOUCHER.DATE
             .WithColumn("VoucherTypeName").AsString(256).NotNullable()  // _factvoucher.VOUCHERTYPENAME
-            .WithColumn("BaseVoucherType").AsString(50).Nullable()      // #basevouchertype
+            .WithColumn("BaseVoucherType").AsString(50).Nullable()
             .WithColumn("VoucherNumber").AsString(100).Nullable()       // VOUCHER.VOUCHERNUMBER
             .WithColumn("Reference").AsString(256).Nullable()           // VOUCHER.REFERENCE
             .WithColumn("ReferenceDate").AsDate().Nullable()            // VOUCHER.REFERENCEDATE
@@ -398,13 +397,13 @@ public sealed partial class M0002_CreateCoreTables : AutoReversingMigration
         // Per-company date-range reads, such as one month of vouchers, seek here instead of
         // scanning.
         Create.Index("IX_core_Voucher_CompanyId_Date").OnTable("Voucher").InSchema("core").OnColumn("CompanyId").Ascending().OnColumn("Date").Ascending();
-        // AlterId is the PUSH cursor (xref AlterId cursor note), not a natural key — pull-side only.
+        // AlterId is the PUSH cursor, not a natural key — pull-side only.
         Create.Index("IX_core_Voucher_CompanyId_AlterId").OnTable("Voucher").InSchema("core").OnColumn("CompanyId").Ascending().OnColumn("AlterId").Ascending();
         // Per-company filtering by voucher type name; vouchers link to VoucherType only by this
         // name.
         Create.Index("IX_core_Voucher_CompanyId_VoucherTypeName").OnTable("Voucher").InSchema("core").OnColumn("CompanyId").Ascending().OnColumn("VoucherTypeName").Ascending();
 
-        // ── VoucherLedgerEntry ────────────────────────────── _collections.VOUCHERLEDGERENTRIES → VoucherLedgerEntry.Item2 · xref: WithChildren §4
+        // ── VoucherLedgerEntry ────────────────────────────── _collections.VOUCHERLEDGERENTRIES → VoucherLedgerEntry.Item2
         Create.Table("VoucherLedgerEntry").InSchema("core")
             .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_VoucherLedgerEntry").Identity()
             .WithColumn("VoucherId").AsInt64().NotNullable().ForeignKey("FK_core_VoucherLedgerEntry_VoucherId", "core", "Voucher", "VoucherId").OnDelete(Rule.Cascade)
@@ -427,7 +426,7 @@ public sealed partial class M0002_CreateCoreTables : AutoReversingMigration
         // whatever name it was synced with.
         Create.Index("IX_core_VoucherLedgerEntry_LedgerName").OnTable("VoucherLedgerEntry").InSchema("core").OnColumn("LedgerName").Ascending();
 
-        // ── VoucherInventoryEntry ───────────────────── _collections.VOUCHERINVENTORYENTRIES → VoucherInventoryEntry.Item2 · xref: WithChildren §4
+        // ── VoucherInventoryEntry ───────────────────── _collections.VOUCHERINVENTORYENTRIES → VoucherInventoryEntry.Item2
         Create.Table("VoucherInventoryEntry").InSchema("core")
             .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_VoucherInventoryEntry").Identity()
             .WithColumn("VoucherId").AsInt64().NotNullable().ForeignKey("FK_core_VoucherInventoryEntry_VoucherId", "core", "Voucher", "VoucherId").OnDelete(Rule.Cascade)
@@ -451,7 +450,7 @@ public sealed partial class M0002_CreateCoreTables : AutoReversingMigration
         // CompanyId.
         Create.Index("IX_core_VoucherInventoryEntry_StockItemName").OnTable("VoucherInventoryEntry").InSchema("core").OnColumn("StockItemName").Ascending();
 
-        // ── BillAllocation ────────────────────────────────── _collections.BILLALLOCATIONS → BillAllocation.Item2 · xref: WithChildren §4
+        // ── BillAllocation ────────────────────────────────── _collections.BILLALLOCATIONS → BillAllocation.Item2
         Create.Table("BillAllocation").InSchema("core")
             .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_BillAllocation").Identity()
             .WithColumn("VoucherId").AsInt64().NotNullable().ForeignKey("FK_core_BillAllocation_VoucherId", "core", "Voucher", "VoucherId").OnDelete(Rule.Cascade)
@@ -469,7 +468,7 @@ public sealed partial class M0002_CreateCoreTables : AutoReversingMigration
         // column order also serves lookups by ledger alone.
         Create.Index("IX_core_BillAllocation_LedgerName_BillName").OnTable("BillAllocation").InSchema("core").OnColumn("LedgerName").Ascending().OnColumn("BillName").Ascending();
 
-        // ── CostCentreAllocation ─────────────── _collections.VOUCHERCATEGORIES.COSTCENTREALLOCATIONS → .Item2/.Item5 · xref: WithChildren §4
+        // ── CostCentreAllocation ─────────────── _collections.VOUCHERCATEGORIES.COSTCENTREALLOCATIONS → .Item2/.Item5
         Create.Table("CostCentreAllocation").InSchema("core")
             .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_CostCentreAllocation").Identity()
             .WithColumn("VoucherId").AsInt64().NotNullable().ForeignKey("FK_core_CostCentreAllocation_VoucherId", "core", "Voucher", "VoucherId").OnDelete(Rule.Cascade)
@@ -483,7 +482,7 @@ public sealed partial class M0002_CreateCoreTables : AutoReversingMigration
         // Cost centre names are matched as stored, across all companies.
         Create.Index("IX_core_CostCentreAllocation_CostCentre").OnTable("CostCentreAllocation").InSchema("core").OnColumn("CostCentre").Ascending();
 
-        // ── BankAllocation ────────────────── _collections.BANKALLOCATIONS (manual-bank only) → .Item2 · xref: WithChildren §4
+        // ── BankAllocation ────────────────── _collections.BANKALLOCATIONS (manual-bank only) → .Item2
         Create.Table("BankAllocation").InSchema("core")
             .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_BankAllocation").Identity()
             .WithColumn("VoucherId").AsInt64().NotNullable().ForeignKey("FK_core_BankAllocation_VoucherId", "core", "Voucher", "VoucherId").OnDelete(Rule.Cascade)
@@ -492,13 +491,13 @@ public sealed partial class M0002_CreateCoreTables : AutoReversingMigration
             .WithColumn("InstrumentNumber").AsString(100).Nullable()    // .Item3
             .WithColumn("InstrumentDate").AsDate().Nullable()           // .Item4
             .WithColumn("BankDate").AsDate().Nullable()                 // .Item5
-            .WithColumn("FavouringName").AsString(256).Nullable()       // $NAME; $NAME/$BANKERSDATE only change BATCHBANKDETAILS (xref)
+            .WithColumn("FavouringName").AsString(256).Nullable()       // $NAME; $NAME/$BANKERSDATE only change BATCHBANKDETAILS
             .WithColumn("Amount").AsDecimal(19, 4).NotNullable();       // .Item6
 
         // Backs the cascade delete from Voucher and per-voucher reads.
         Create.Index("IX_core_BankAllocation_VoucherId").OnTable("BankAllocation").InSchema("core").OnColumn("VoucherId").Ascending();
 
-        // ── BatchAllocation ───────────────────────── _collections.BATCHALLOCATIONS → .Item2-.Item10 · xref: WithChildren §4
+        // ── BatchAllocation ───────────────────────── _collections.BATCHALLOCATIONS → .Item2-.Item10
         Create.Table("BatchAllocation").InSchema("core")
             .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_BatchAllocation").Identity()
             .WithColumn("VoucherId").AsInt64().NotNullable().ForeignKey("FK_core_BatchAllocation_VoucherId", "core", "Voucher", "VoucherId").OnDelete(Rule.Cascade)
@@ -516,7 +515,7 @@ public sealed partial class M0002_CreateCoreTables : AutoReversingMigration
         // Like the other name indexes on voucher children, this spans all companies.
         Create.Index("IX_core_BatchAllocation_StockItemName").OnTable("BatchAllocation").InSchema("core").OnColumn("StockItemName").Ascending();
 
-        // ── VoucherTaxDetail ──────── _collections.VOUCHERTAXDETAILS + the gst-report.json preprocessor; by ROW not joined · xref: WithChildren §4
+        // ── VoucherTaxDetail ──────── _collections.VOUCHERTAXDETAILS + the gst-report.json preprocessor; by ROW not joined
         Create.Table("VoucherTaxDetail").InSchema("core")
             .WithColumn("Id").AsInt64().NotNullable().PrimaryKey("PK_core_VoucherTaxDetail").Identity()
             .WithColumn("VoucherId").AsInt64().NotNullable().ForeignKey("FK_core_VoucherTaxDetail_VoucherId", "core", "Voucher", "VoucherId").OnDelete(Rule.Cascade)
@@ -536,7 +535,7 @@ public sealed partial class M0002_CreateCoreTables : AutoReversingMigration
         // number or unique key.
         Create.Index("IX_core_VoucherTaxDetail_VoucherId").OnTable("VoucherTaxDetail").InSchema("core").OnColumn("VoucherId").Ascending();
 
-        // ── EInvoiceDetail ─────── _collections.VOUCHER.EINVOICEDETAILS — flat children of the voucher; .Item1/.Item2 IRN/ACK number · xref: WithChildren §4 + Task #7
+        // ── EInvoiceDetail ─────── _collections.VOUCHER.EINVOICEDETAILS — flat children of the voucher; .Item1/.Item2 IRN/ACK number
         Create.Table("EInvoiceDetail").InSchema("core")
             .WithColumn("VoucherId").AsInt64().NotNullable().PrimaryKey("PK_core_EInvoiceDetail")
                 .ForeignKey("FK_core_EInvoiceDetail_VoucherId", "core", "Voucher", "VoucherId").OnDelete(Rule.Cascade)
