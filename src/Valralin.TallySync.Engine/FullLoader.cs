@@ -281,15 +281,15 @@ public sealed class FullLoader
         var snapshots = new SnapshotWriter(_tally, _log);
         // Snapshots start at BooksFrom, or at the load start when the company gave none. They run
         // after the run is already marked Succeeded.
-        foreach (var (snapshotTo, snapshotFrom) in SnapshotWriter.FinancialYears(booksFrom ?? from, from, to))
+        foreach (var (snapshotFrom, snapshotTo) in SnapshotWriter.FinancialYears(booksFrom ?? from, from, to))
         {
             try
             {
-                await snapshots.WriteAsync(connection, companyName, companyId, booksFrom ?? from, snapshotTo, snapshotFrom, ct);
+                await snapshots.WriteAsync(connection, companyName, companyId, booksFrom ?? from, snapshotFrom, snapshotTo, ct);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                _log($"  WARNING snapshot {snapshotTo:yyyy-MM-dd}..{snapshotFrom:yyyy-MM-dd} failed: {ex.Message}");
+                _log($"  WARNING snapshot {snapshotFrom:yyyy-MM-dd}..{snapshotTo:yyyy-MM-dd} failed: {ex.Message}");
             }
         }
 

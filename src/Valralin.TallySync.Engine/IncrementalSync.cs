@@ -524,15 +524,15 @@ public sealed class IncrementalSync
             {
                 var writer = new SnapshotWriter(_tally, _log);
                 // Snapshots cover financial years from the earliest affected date up to today.
-                foreach ((var fy, var last) in SnapshotWriter.FinancialYears(booksFrom, day, DateOnly.FromDateTime(DateTime.Today), 5))
+                foreach ((var snapshotFrom, var snapshotTo) in SnapshotWriter.FinancialYears(booksFrom, day, DateOnly.FromDateTime(DateTime.Today), 5))
                 {
                     try
                     {
-                        await writer.WriteAsync(c, companyName, companyId, booksFrom, fy, last, ct);
+                        await writer.WriteAsync(c, companyName, companyId, booksFrom, snapshotFrom, snapshotTo, ct);
                     }
                     catch (Exception ex) when (ex is not OperationCanceledException)
                     {
-                        _log($"  WARNING snapshot {fy:yyyy-MM-dd}..{last:yyyy-MM-dd} failed: {ex.Message}");
+                        _log($"  WARNING snapshot {snapshotFrom:yyyy-MM-dd}..{snapshotTo:yyyy-MM-dd} failed: {ex.Message}");
                     }
                 }
             }
