@@ -40,15 +40,15 @@ public sealed class IncrementalSync
     {
         // --- Tally side: current counters and the company's books-start ----------
         var companyTable = TallyTables.CompanyInfo(companyName);
-        var raw = await FetchAsync(companyTable, companyTable.ToRequest(companyName), ct);
-        if (raw.Count == 0)
+        var companyRow = await FetchAsync(companyTable, companyTable.ToRequest(companyName), ct);
+        if (companyRow.Count == 0)
             throw new TallyCompanyNotOpenException(companyName);
 
-        string guid = raw[0][1];
-        long altMst = ParseLong(raw[0][2]);
-        long altVch = ParseLong(raw[0][3]);
+        string guid = companyRow[0][1];
+        long altMst = ParseLong(companyRow[0][2]);
+        long altVch = ParseLong(companyRow[0][3]);
         // Used as the lower bound for count comparisons, delete checks and snapshots.
-        var booksFrom = ParseDate(raw[0][4]) ?? new DateOnly(2000, 4, 1);  // books-start, fallback for Tally not reporting it
+        var booksFrom = ParseDate(companyRow[0][4]) ?? new DateOnly(2000, 4, 1);  // books-start, fallback for Tally not reporting it
 
         await using var c = new SqlConnection(_connectionString);
         await c.OpenAsync(ct);
@@ -57,8 +57,8 @@ public sealed class IncrementalSync
         var state = await ReadStateAsync(c, guid, ct);
         if (state == null)
         {
-            string what = "No previous load found for this company. Run \"Load Tally to SQL\" first.";
-            return SyncResult.NeedsFullLoad(what);
+            string message = "No previous load found for this company. Run \"Load Tally to SQL\" first.";
+            return SyncResult.NeedsFullLoad(message);
         }
 
         // Either counter going lower means Tally's data no longer matches what SQL holds. The
@@ -66,10 +66,10 @@ public sealed class IncrementalSync
         if (altMst < state.LastAltMstId || altVch < state.LastAltVchId)
         {
             await SetStatusAsync(c, state.CompanyId, "ResyncRequired", ct);
-            string what = $"Tally's counters went backwards (masters {state.LastAltMstId} -> {altMst}, " +
+            string message = $"Tally's counters went backwards (masters {state.LastAltMstId} -> {altMst}, " +
                           $"vouchers {state.LastAltVchId} -> {altVch}). The company was probably restored from a backup. " +
                           $"Run a full load to resync.";
-            return SyncResult.NeedsFullLoad(what);
+            return SyncResult.NeedsFullLoad(message);
         }
 
         bool mastersChanged = altMst > state.LastAltMstId;
@@ -97,9 +97,9 @@ public sealed class IncrementalSync
         // The run id doubles as the staging batch id, so every staged row of this run carries
         // LoadBatchId = RunId.
         long batch = runId;
-        var n = new SyncCounts();
+        var counts = new SyncCounts();
         var stagedTables = new List<string>();
-        var ext = new GstExtract(FetchAsync, FetchXmlAsync, _log);
+        var gst = new GstExtract(FetchAsync, FetchXmlAsync, _log);
 
         try
         {
@@ -110,7 +110,7 @@ public sealed class IncrementalSync
             bool detailsStaged = false;
             // Starts at today and is lowered to the earliest changed or mismatched voucher date.
             // The snapshot range starts there.
-            var day = DateOnly.FromDateTime(DateTime.Today);
+            var earliestAffected = DateOnly.FromDateTime(DateTime.Today);
 
             if (mastersChanged || fullDeleteCheck)
             {
@@ -146,7 +146,7 @@ public sealed class IncrementalSync
                     }
 
                     // --- StockItemGstRate ----------------------------------------
-                    await ext.StageStockItemRatesAsync(c, companyName, batch, ct);
+                    await gst.StageStockItemRatesAsync(c, companyName, batch, ct);
                     stagedTables.Add("StockItemGstRate");
                 }
             }
@@ -186,7 +186,7 @@ public sealed class IncrementalSync
                             // from 2023-04-01 and an earliest change of 2024-06-10, the window
                             // starts at 2024-06-10.
                             windowFrom = earliestDay < windowFrom ? windowFrom : earliestDay;
-                            if (earliestDay < day) day = earliestDay;
+                            if (earliestDay < earliestAffected) earliestAffected = earliestDay;
                         }
                     }
 
@@ -195,7 +195,7 @@ public sealed class IncrementalSync
                     {
                         foreach (string table in GstExtract.VoucherTables)
                         {
-                            int staged = await ext.StageVoucherTableAsync(c, table, companyName, batch, null, null, changedVoucherFilter, 1, ct);
+                            int staged = await gst.StageVoucherTableAsync(c, table, companyName, batch, null, null, changedVoucherFilter, 1, ct);
                             stagedTables.Add(table);
                             if (staged > 0)
                                 _log($"  {table,-22} {staged,6} rows for changed vouchers");
@@ -252,14 +252,14 @@ public sealed class IncrementalSync
                         _log($"  voucher counts differ on {changedDates.Count} date(s): " +
                              $"{string.Join(", ", changedDates.Select(d => d.ToString("yyyy-MM-dd")))}");
                         var earliestMismatch = changedDates.Min();
-                        if (earliestMismatch < day) day = earliestMismatch;
+                        if (earliestMismatch < earliestAffected) earliestAffected = earliestMismatch;
                     }
                 }
                 else
                 {
                     // A full delete check can remove vouchers from any date, so snapshots are
                     // refreshed from books-start.
-                    day = booksFrom;
+                    earliestAffected = booksFrom;
                 }
 
                 var fetchedIds = new List<string[]>();
@@ -304,8 +304,8 @@ public sealed class IncrementalSync
                     foreach (var t in TallyTables.Masters)
                     {
                         var result = await MergeAsync(c, sqlTx, CoreTransforms.Incremental[t.Name], companyId, batch, ct);
-                        n.Inserted += result.Item1;
-                        n.Updated += result.Item2;
+                        counts.Inserted += result.Item1;
+                        counts.Updated += result.Item2;
                         var renames = result.Item3;
 
                         foreach (var (oldName, newName) in renames)
@@ -313,7 +313,7 @@ public sealed class IncrementalSync
                             // Runs in the same transaction as the merge, so a rename and its
                             // references commit together.
                             int refs = await CascadeRenameAsync(c, sqlTx, t.Name, oldName, newName, companyId, ct);
-                            n.Renamed++;
+                            counts.Renamed++;
                             _log($"  renamed {t.Name} \"{oldName}\" -> \"{newName}\" ({refs} references updated)");
                         }
 
@@ -351,7 +351,7 @@ public sealed class IncrementalSync
                     // liveNames holds every master here, since it was filled under this same
                     // condition.
                     foreach (var t in TallyTables.Masters)
-                        n.Deleted += await DeleteMissingMastersAsync(c, sqlTx, t.Name, companyId,
+                        counts.Deleted += await DeleteMissingMastersAsync(c, sqlTx, t.Name, companyId,
                             liveNames[t.Name], ct);
                 }
 
@@ -362,7 +362,7 @@ public sealed class IncrementalSync
                         await ExecAsync(c, sqlTx, CoreTransforms.FullRefresh[t.Name], companyId, batch, ct);
 
                     // The GST rate refresh is skipped when its extract was skipped.
-                    if (!ext.IsSkipped("StockItemGstRate"))
+                    if (!gst.IsSkipped("StockItemGstRate"))
                         await ExecAsync(c, sqlTx, CoreTransforms.FullRefresh["StockItemGstRate"], companyId, batch, ct);
                 }
 
@@ -379,17 +379,17 @@ public sealed class IncrementalSync
 
                     int replaced = await ExecAsync(c, sqlTx, CoreTransforms.Incremental["Voucher"] + "\nSELECT @@ROWCOUNT;",
                         companyId, batch, ct, scalar: true);
-                    n.VouchersReplaced = replaced;
-                    n.VouchersAltered = alreadyThere;
+                    counts.VouchersReplaced = replaced;
+                    counts.VouchersAltered = alreadyThere;
                     // Example: if 12 rows are replaced and 9 of them already existed, 3 are new.
-                    n.VouchersNew = replaced - alreadyThere;
+                    counts.VouchersNew = replaced - alreadyThere;
 
                     // Skip(1) relies on the first entry being the header table already merged
                     // above through Incremental["Voucher"].
                     foreach (var t in TallyTables.VoucherTables.Skip(1))
                         await ExecAsync(c, sqlTx, CoreTransforms.Incremental[t.Name], companyId, batch, ct);
 
-                    foreach (string child in GstExtract.VoucherTables.Where(t => !ext.IsSkipped(t)))
+                    foreach (string child in GstExtract.VoucherTables.Where(t => !gst.IsSkipped(t)))
                         await ExecAsync(c, sqlTx, CoreTransforms.Incremental[child], companyId, batch, ct);
 
                     // Uses BaseType as recomputed earlier in this transaction, and touches only
@@ -409,7 +409,7 @@ public sealed class IncrementalSync
                     // Runs whenever a deletion pass runs, so a changed voucher number is picked up
                     // even without a merge. ISNULL makes NULL and an empty number compare equal.
                     // LEFT(…, 100) matches the stored width.
-                    n.Renumbered = await ExecAsync(c, sqlTx, """
+                    counts.Renumbered = await ExecAsync(c, sqlTx, """
                         UPDATE v SET VoucherNumber = LEFT(LTRIM(RTRIM(i.VoucherNumber)), 100), SyncedAt = SYSUTCDATETIME()
                         FROM core.Voucher v
                         JOIN stg.VoucherIds i ON i.LoadBatchId = @LoadBatchId AND LTRIM(RTRIM(i.TallyGuid)) = v.TallyGuid
@@ -428,7 +428,7 @@ public sealed class IncrementalSync
                     // Tally reply cannot wipe the window. On a count-mismatch date the
                     // fetched identities for that date must number exactly Tally's own count. When
                     // windowFrom is DateOnly.MaxValue the first branch never matches.
-                    n.VouchersDeleted = await ExecAsync(c, sqlTx, """
+                    counts.VouchersDeleted = await ExecAsync(c, sqlTx, """
                         DELETE v FROM core.Voucher v
                         WHERE v.CompanyId = @CompanyId
                           AND NOT EXISTS (SELECT 1 FROM stg.VoucherIds i WHERE i.LoadBatchId = @LoadBatchId AND LTRIM(RTRIM(i.TallyGuid)) = v.TallyGuid)
@@ -446,7 +446,7 @@ public sealed class IncrementalSync
                         SELECT @@ROWCOUNT;
                         """, companyId, batch, ct, scalar: true, windowFrom: windowFrom);
 
-                    n.Deleted += n.VouchersDeleted;
+                    counts.Deleted += counts.VouchersDeleted;
                 }
 
                 // --- Watermark moves forward only on success -----------------------
@@ -495,7 +495,7 @@ public sealed class IncrementalSync
 
                 // Finishing the run inside the transaction makes the run log and the data commit
                 // together.
-                await FinishRunAsync(c, sqlTx, runId, "Succeeded", n, null, ct);
+                await FinishRunAsync(c, sqlTx, runId, "Succeeded", counts, null, ct);
                 await sqlTx.CommitAsync(ct);
             }
 
@@ -509,7 +509,7 @@ public sealed class IncrementalSync
                 // Runs outside the merge transaction, so a failure here cannot roll
                 // back the day's data.
                 if (mastersChanged)
-                    await ext.UpdateCompanyGstinAsync(c, companyName, companyId, ct);
+                    await gst.UpdateCompanyGstinAsync(c, companyName, companyId, ct);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
@@ -520,11 +520,11 @@ public sealed class IncrementalSync
             // historical data - a master or a voucher arrived, or a deletion changed
             // what is there. An untouched day leaves every snapshot alone. The
             // affected range starts at the earliest changed or mismatched voucher date.
-            if (mastersChanged || vouchersChanged || n.VouchersDeleted > 0)
+            if (mastersChanged || vouchersChanged || counts.VouchersDeleted > 0)
             {
                 var writer = new SnapshotWriter(_tally, _log);
                 // Snapshots cover financial years from the earliest affected date up to today.
-                foreach ((var snapshotFrom, var snapshotTo) in SnapshotWriter.FinancialYears(booksFrom, day, DateOnly.FromDateTime(DateTime.Today), 5))
+                foreach ((var snapshotFrom, var snapshotTo) in SnapshotWriter.FinancialYears(booksFrom, earliestAffected, DateOnly.FromDateTime(DateTime.Today), 5))
                 {
                     try
                     {
@@ -537,16 +537,16 @@ public sealed class IncrementalSync
                 }
             }
 
-            _log($"Done: masters {n.Inserted} inserted, {n.Updated} updated, {n.Renamed} renamed; " +
-                 $"vouchers {n.VouchersNew} new, {n.VouchersAltered} altered, {n.VouchersDeleted} deleted, {n.Renumbered} renumbered; {n.Deleted} rows deleted in total.");
-            return SyncResult.Changed(companyId, runId, n);
+            _log($"Done: masters {counts.Inserted} inserted, {counts.Updated} updated, {counts.Renamed} renamed; " +
+                 $"vouchers {counts.VouchersNew} new, {counts.VouchersAltered} altered, {counts.VouchersDeleted} deleted, {counts.Renumbered} renumbered; {counts.Deleted} rows deleted in total.");
+            return SyncResult.Changed(companyId, runId, counts);
         }
         catch (Exception ex)
         {
             // The transaction is already disposed, and so rolled back, by this point, so the run
             // is updated without one. CancellationToken.None lets the failure be recorded even
             // after cancellation.
-            await FinishRunAsync(c, null, runId, "Failed", n, ex.Message, CancellationToken.None);
+            await FinishRunAsync(c, null, runId, "Failed", counts, ex.Message, CancellationToken.None);
             await SetStatusAsync(c, companyId, "Failed", CancellationToken.None);
             throw;
         }
@@ -816,7 +816,7 @@ public sealed class IncrementalSync
         return Convert.ToInt64(id, System.Globalization.CultureInfo.InvariantCulture);
     }
 
-    private static async Task FinishRunAsync(SqlConnection c, SqlTransaction? tx, long runId, string status, SyncCounts n, string? error, CancellationToken ct)
+    private static async Task FinishRunAsync(SqlConnection c, SqlTransaction? tx, long runId, string status, SyncCounts counts, string? error, CancellationToken ct)
     {
         var cmd = new SqlCommand("""
             UPDATE ctl.SyncRun SET CompletedAt = SYSUTCDATETIME(), Status = @Status,
@@ -828,9 +828,9 @@ public sealed class IncrementalSync
         cmd.Parameters.AddWithValue("@Status", status);
         // Inserted counts new masters and new vouchers. Updated counts altered masters and
         // vouchers plus renumbered ones.
-        cmd.Parameters.AddWithValue("@I", n.Inserted + n.VouchersNew);
-        cmd.Parameters.AddWithValue("@U", n.Updated + n.VouchersAltered + n.Renumbered);
-        cmd.Parameters.AddWithValue("@D", n.Deleted);
+        cmd.Parameters.AddWithValue("@I", counts.Inserted + counts.VouchersNew);
+        cmd.Parameters.AddWithValue("@U", counts.Updated + counts.VouchersAltered + counts.Renumbered);
+        cmd.Parameters.AddWithValue("@D", counts.Deleted);
         cmd.Parameters.AddWithValue("@E", (object?)error ?? DBNull.Value);
         await cmd.ExecuteNonQueryAsync(ct);
     }
