@@ -106,7 +106,7 @@ public sealed class IncrementalSync
             // --- Stage the changed rows ------------------------------------------
             // The masters are only pulled when masters really changed; their full
             // GUID lists are pulled for every deletion pass.
-            var liveNames = new Dictionary<string, IReadOnlyList<string[]>>();
+            var liveGuids = new Dictionary<string, IReadOnlyList<string[]>>();
             bool detailsStaged = false;
             // Starts at today and is lowered to the earliest changed or mismatched voucher date.
             // The snapshot range starts there.
@@ -130,7 +130,7 @@ public sealed class IncrementalSync
                     var guids = TallyTables.MasterGuids(t);
                     // The full GUID list is fetched even when only a delete check runs, since
                     // master deletion compares against it.
-                    liveNames[t.Name] = await FetchAsync(guids, guids.ToRequest(companyName), ct);
+                    liveGuids[t.Name] = await FetchAsync(guids, guids.ToRequest(companyName), ct);
                 }
 
                 if (mastersChanged)
@@ -348,11 +348,11 @@ public sealed class IncrementalSync
                 // --- Deletions are for master lists ------------------------------
                 if (mastersChanged || fullDeleteCheck)
                 {
-                    // liveNames holds every master here, since it was filled under this same
+                    // liveGuids holds every master here, since it was filled under this same
                     // condition.
                     foreach (var t in TallyTables.Masters)
                         counts.Deleted += await DeleteMissingMastersAsync(c, sqlTx, t.Name, companyId,
-                            liveNames[t.Name], ct);
+                            liveGuids[t.Name], ct);
                 }
 
                 // Full-refresh tables: rebuilt wholesale from what was staged.
@@ -617,9 +617,9 @@ public sealed class IncrementalSync
             return 0;
 
         int total = 0;
-        foreach (var (child, column, addressed) in cascades)
+        foreach (var (table, column, hasCompanyId) in cascades)
         {
-            var cmd = new SqlCommand(Sql.RenameUpdate(child, column, addressed), c, tx) { CommandTimeout = 600 };
+            var cmd = new SqlCommand(Sql.RenameUpdate(table, column, hasCompanyId), c, tx) { CommandTimeout = 600 };
             await using var _ = cmd;
             cmd.Parameters.AddWithValue("@CompanyId", companyId);
             cmd.Parameters.AddWithValue("@Old", oldName);
