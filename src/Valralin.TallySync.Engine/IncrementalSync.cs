@@ -579,8 +579,7 @@ public sealed class IncrementalSync
     private static async Task<(int, int, List<(string, string)>)> MergeAsync(
         SqlConnection c, SqlTransaction tx, string sql, int companyId, long batch, CancellationToken ct)
     {
-        var cmd = new SqlCommand(sql, c, tx) { CommandTimeout = 600 };
-        await using var _ = cmd;
+        await using var cmd = new SqlCommand(sql, c, tx) { CommandTimeout = 600 };
         cmd.Parameters.AddWithValue("@CompanyId", companyId);
         cmd.Parameters.AddWithValue("@LoadBatchId", batch);
 
@@ -619,8 +618,7 @@ public sealed class IncrementalSync
         int total = 0;
         foreach (var (table, column, hasCompanyId) in cascades)
         {
-            var cmd = new SqlCommand(Sql.RenameUpdate(table, column, hasCompanyId), c, tx) { CommandTimeout = 600 };
-            await using var _ = cmd;
+            await using var cmd = new SqlCommand(Sql.RenameUpdate(table, column, hasCompanyId), c, tx) { CommandTimeout = 600 };
             cmd.Parameters.AddWithValue("@CompanyId", companyId);
             cmd.Parameters.AddWithValue("@Old", oldName);
             cmd.Parameters.AddWithValue("@New", newName);
@@ -637,7 +635,7 @@ public sealed class IncrementalSync
         SqlConnection c, int companyId, long batch, CancellationToken ct)
     {
         var result = new Dictionary<DateOnly, int>();
-        var cmd = new SqlCommand("""
+        await using var cmd = new SqlCommand("""
             SELECT d.[Date], COUNT(*) AS Vouchers
             FROM (
                 SELECT v.[Date] FROM core.Voucher v
@@ -650,7 +648,6 @@ public sealed class IncrementalSync
             WHERE d.[Date] IS NOT NULL
             GROUP BY d.[Date];
             """, c) { CommandTimeout = 600 };
-        await using var _ = cmd;
         cmd.Parameters.AddWithValue("@CompanyId", companyId);
         cmd.Parameters.AddWithValue("@LoadBatchId", batch);
 
@@ -726,18 +723,16 @@ public sealed class IncrementalSync
                 keep.Rows.Add(row[0]);
         }
 
-        var tmp = new SqlCommand("CREATE TABLE #keep (TallyGuid nvarchar(100) NOT NULL);", c, tx);
-        await using var _ = tmp;
+        await using var tmp = new SqlCommand("CREATE TABLE #keep (TallyGuid nvarchar(100) NOT NULL);", c, tx);
         await tmp.ExecuteNonQueryAsync(ct);
 
         using (var bulk = new SqlBulkCopy(c, SqlBulkCopyOptions.Default, tx) { DestinationTableName = "#keep" })
             await bulk.WriteToServerAsync(keep, ct);
 
         // #keep is dropped in the same batch so the next master table's call can create it again.
-        var del = new SqlCommand(
+        await using var del = new SqlCommand(
             $"DELETE t FROM core.[{table}] t WHERE t.CompanyId = @CompanyId AND NOT EXISTS (SELECT 1 FROM #keep k WHERE k.TallyGuid = t.TallyGuid); SELECT @@ROWCOUNT; DROP TABLE #keep;",
             c, tx) { CommandTimeout = 600 };
-        await using var __ = del;
         del.Parameters.AddWithValue("@CompanyId", companyId);
         object? deleted = await del.ExecuteScalarAsync(ct);
         return Convert.ToInt32(deleted, CultureInfo.InvariantCulture);
@@ -749,8 +744,7 @@ public sealed class IncrementalSync
         SqlConnection c, SqlTransaction tx, string sql, int companyId, long batch, CancellationToken ct, bool scalar = false,
         DateOnly? windowFrom = null)
     {
-        var cmd = new SqlCommand(sql, c, tx) { CommandTimeout = 600 };
-        await using var x = cmd;
+        await using var cmd = new SqlCommand(sql, c, tx) { CommandTimeout = 600 };
         cmd.Parameters.AddWithValue("@CompanyId", companyId);
         cmd.Parameters.AddWithValue("@LoadBatchId", batch);
         if (windowFrom.HasValue)
@@ -772,11 +766,10 @@ public sealed class IncrementalSync
 
     private static async Task<SyncState?> ReadStateAsync(SqlConnection c, string tallyGuid, CancellationToken ct)
     {
-        var cmd = new SqlCommand("""
+        await using var cmd = new SqlCommand("""
             SELECT s.CompanyId, s.LastAltMstId, s.LastAltVchId FROM ctl.SyncState s
             JOIN core.Company co ON co.CompanyId = s.CompanyId WHERE co.TallyGuid = @Guid;
             """, c);
-        await using var _ = cmd;
         cmd.Parameters.AddWithValue("@Guid", tallyGuid);
         await using var r = await cmd.ExecuteReaderAsync(ct);
         // No state row means this company was never fully loaded.
@@ -786,8 +779,7 @@ public sealed class IncrementalSync
     private static async Task<Dictionary<string, long>> ReadWatermarksAsync(SqlConnection c, int companyId, CancellationToken ct)
     {
         var result = new Dictionary<string, long>();
-        var cmd = new SqlCommand("SELECT Entity, LastAlterId FROM ctl.SyncWatermark WHERE CompanyId = @CompanyId;", c);
-        await using var _ = cmd;
+        await using var cmd = new SqlCommand("SELECT Entity, LastAlterId FROM ctl.SyncWatermark WHERE CompanyId = @CompanyId;", c);
         cmd.Parameters.AddWithValue("@CompanyId", companyId);
         await using var r = await cmd.ExecuteReaderAsync(ct);
         while (await r.ReadAsync(ct))
@@ -797,8 +789,7 @@ public sealed class IncrementalSync
 
     private static async Task SetStatusAsync(SqlConnection c, int companyId, string status, CancellationToken ct)
     {
-        var cmd = new SqlCommand("UPDATE ctl.SyncState SET LastSyncStatus = @Status, LastSyncCompletedAt = SYSUTCDATETIME() WHERE CompanyId = @CompanyId;", c);
-        await using var _ = cmd;
+        await using var cmd = new SqlCommand("UPDATE ctl.SyncState SET LastSyncStatus = @Status, LastSyncCompletedAt = SYSUTCDATETIME() WHERE CompanyId = @CompanyId;", c);
         cmd.Parameters.AddWithValue("@CompanyId", companyId);
         cmd.Parameters.AddWithValue("@Status", status);
         await cmd.ExecuteNonQueryAsync(ct);
@@ -808,8 +799,7 @@ public sealed class IncrementalSync
 
     private static async Task<long> StartRunAsync(SqlConnection c, int companyId, string runType, CancellationToken ct)
     {
-        var cmd = new SqlCommand("INSERT INTO ctl.SyncRun (CompanyId, RunType, Status) OUTPUT INSERTED.RunId VALUES (@CompanyId, @RunType, N'Running');", c);
-        await using var _ = cmd;
+        await using var cmd = new SqlCommand("INSERT INTO ctl.SyncRun (CompanyId, RunType, Status) OUTPUT INSERTED.RunId VALUES (@CompanyId, @RunType, N'Running');", c);
         cmd.Parameters.AddWithValue("@CompanyId", companyId);
         cmd.Parameters.AddWithValue("@RunType", runType);
         object? id = await cmd.ExecuteScalarAsync(ct);
@@ -818,12 +808,11 @@ public sealed class IncrementalSync
 
     private static async Task FinishRunAsync(SqlConnection c, SqlTransaction? tx, long runId, string status, SyncCounts counts, string? error, CancellationToken ct)
     {
-        var cmd = new SqlCommand("""
+        await using var cmd = new SqlCommand("""
             UPDATE ctl.SyncRun SET CompletedAt = SYSUTCDATETIME(), Status = @Status,
                 RowsInserted = @I, RowsUpdated = @U, RowsDeleted = @D, ErrorMessage = @E
             WHERE RunId = @RunId;
             """, c, tx!);
-        await using var _ = cmd;
         cmd.Parameters.AddWithValue("@RunId", runId);
         cmd.Parameters.AddWithValue("@Status", status);
         // Inserted counts new masters and new vouchers. Updated counts altered masters and
