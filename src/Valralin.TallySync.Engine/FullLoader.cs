@@ -52,8 +52,8 @@ public sealed class FullLoader
     public async Task<LoadResult> RunAsync(string companyName, DateOnly from, DateOnly to, CancellationToken ct = default)
     {
         // 1 -- company and counters.
-        var companyCommand = TallyTables.CompanyInfo(companyName);
-        var companyRow = await FetchAsync(companyCommand, companyCommand.ToRequest(companyName), ct);
+        var companyTable = TallyTables.CompanyInfo(companyName);
+        var companyRow = await FetchAsync(companyTable, companyTable.ToRequest(companyName), ct);
         if (companyRow.Count == 0)
         {
             throw new TallyCompanyNotOpenException(companyName);
@@ -383,8 +383,8 @@ public sealed class FullLoader
         {
             // A null side means the ledger is absent there.
             var tally = tallyClosing.TryGetValue(name, out var t) ? t : (decimal?)null;
-            var sql2 = sqlClosing.TryGetValue(name, out var s) ? s : (decimal?)null;
-            lines.Add(new ReconciliationLine(name, tally, sql2, null));
+            var sqlValue = sqlClosing.TryGetValue(name, out var s) ? s : (decimal?)null;
+            lines.Add(new ReconciliationLine(name, tally, sqlValue, null));
         }
 
         // Differences that add up to Tally's forex revaluation are attributed to it: first those of
@@ -413,7 +413,7 @@ public sealed class FullLoader
             $"{foreignLedgers.Count} foreign-currency ledger(s){(foreignLedgers.Count > 0 ? ": " + string.Join(", ", foreignLedgers.Take(10)) : "")}; " +
             $"their differences {difference:N2} vs Tally's revaluation {forexAdjustment:N2}.";
 
-        string? unattributed = null;
+        string? attribution = null;
         var forexLines = new List<ReconciliationLine>();
         if (forexAdjustment != 0)
         {
@@ -422,7 +422,7 @@ public sealed class FullLoader
             if (mismatches.Count > 0 && Math.Abs(difference - forexAdjustment) < 0.01m)
             {
                 forexLines = mismatches;
-                unattributed = "foreign-currency ledgers";
+                attribution = "foreign-currency ledgers";
             }
             else
             {
@@ -435,7 +435,7 @@ public sealed class FullLoader
                 if (scheduled.Count > 0 && Math.Abs(scheduledDiff - forexAdjustment) < 0.01m)
                 {
                     forexLines = scheduled;
-                    unattributed = "differences add up exactly to Tally's revaluation";
+                    attribution = "differences add up exactly to Tally's revaluation";
                 }
             }
         }
@@ -448,7 +448,7 @@ public sealed class FullLoader
                 {
                     lines[i] = lines[i] with
                     {
-                        Explanation = "forex revaluation (Tally-computed, not in any voucher; " + unattributed + ")"
+                        Explanation = "forex revaluation (Tally-computed, not in any voucher; " + attribution + ")"
                     };
                 }
             }
