@@ -307,8 +307,7 @@ public sealed class FullLoader
     private async Task<ReconciliationResult> ReconcileAsync(SqlConnection connection, string companyName, int companyId,
         DateOnly booksFrom, DateOnly loadFrom, DateOnly to, string baseCurrency, CancellationToken ct)
     {
-        var ledgerCommand = TallyTables.LedgerBalances;
-        var ledgerRequest = ledgerCommand.ToRequest(companyName, null, null, null, booksFrom, to);
+        var ledgerRequest = TallyTables.LedgerBalances.ToRequest(companyName, null, null, null, booksFrom, to);
         var ledgerRows = await FetchAsync(TallyTables.LedgerBalances, ledgerRequest, ct);
         // Keyed by ledger name (column 0), with column 2 as the closing balance. Nameless rows are
         // dropped, a repeated name keeps its first row, and text that fails to parse counts as 0.
@@ -318,8 +317,7 @@ public sealed class FullLoader
             .ToDictionary(g => g.Key, g => ParseDecimal(g.First()[2]));
 
         // Opening and closing stock values from Tally for the whole picture.
-        var stockCommand = TallyTables.StockValues;
-        var stockRequest = stockCommand.ToRequest(companyName, null, null, null, booksFrom, to);
+        var stockRequest = TallyTables.StockValues.ToRequest(companyName, null, null, null, booksFrom, to);
         var stockRows = await FetchAsync(TallyTables.StockValues, stockRequest, ct);
         // The signs are inverted before use: a column value of -1500 gives a stock value of 1500.
         var openingStock = -stockRows.Sum(r => ParseDecimal(r[1]));
