@@ -222,7 +222,7 @@ public sealed class IncrementalSync
                 {
                     var response = await _tally.SendAsync(VoucherDateCounts.Request(companyName, booksFrom, windowTo), ct);
                     var tallyCounts = VoucherDateCounts.Parse(XmlSanitizer.Sanitize(response.Text).Xml)
-                        .ToDictionary(x => x.Item1, x => x.Item2);
+                        .ToDictionary(x => x.Start, x => x.Count);
                     // Reads outside the transaction before the merge, so it predicts the
                     // post-merge counts from the staged rows rather than measuring them.
                     var sqlCounts = await ReadExpectedCountsAsync(c, companyId, batch, ct);
