@@ -803,7 +803,7 @@ public sealed class IncrementalSync
         cmd.Parameters.AddWithValue("@CompanyId", companyId);
         cmd.Parameters.AddWithValue("@RunType", runType);
         object? id = await cmd.ExecuteScalarAsync(ct);
-        return Convert.ToInt64(id, System.Globalization.CultureInfo.InvariantCulture);
+        return Convert.ToInt64(id, CultureInfo.InvariantCulture);
     }
 
     private static async Task FinishRunAsync(SqlConnection c, SqlTransaction? tx, long runId, string status, SyncCounts counts, string? error, CancellationToken ct)
@@ -827,7 +827,7 @@ public sealed class IncrementalSync
     // --- Parsing & small helpers -------------------------------------------------
 
     private static long ParseLong(string v)
-        => decimal.TryParse(v, System.Globalization.NumberStyles.Number, CultureInfo.InvariantCulture, out decimal n) ? (long)n : 0;
+        => decimal.TryParse(v, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal n) ? (long)n : 0;
 
     /// <summary>
     /// Only yyyy-MM-dd is accepted; anything else gives null.
