@@ -3,7 +3,7 @@ namespace Valralin.TallySync.Engine;
 /// <summary>
 /// One total to reconcile — a closing balance, net profit, or an MIS figure —
 /// with its Tally value, its SQL value, and an explanation when the pair is not
-/// expected to agree (see ADR-0004 "Reconciliation explains; it does not fail").
+/// expected to agree (reconciliation explains; it does not fail).
 /// Either value can be absent (<c>null</c>) when that side was not computed;
 /// a line with an absent side never counts as a match.
 /// </summary>
@@ -30,7 +30,7 @@ public sealed record ReconciliationLine(
 }
 
 /// <summary>
-/// From-scratch net profit for the period (ADR-0004): revenue ledgers net +
+/// From-scratch net profit for the period: revenue ledgers net +
 /// closing stock − opening stock + bills still to raise + bills still to come
 /// + unadjusted forex.
 /// </summary>
