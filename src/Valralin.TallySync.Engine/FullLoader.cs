@@ -63,8 +63,7 @@ public sealed class FullLoader
         // count or date that fails to parse becomes 0 or null.
         var (tallyName, tallyGuid, altMstId, altVchId, booksFrom) = (
             companyRow[0][0], companyRow[0][1], ParseLong(companyRow[0][2]), ParseLong(companyRow[0][3]),
-            ParseDate(companyRow[0][4]))
-            ;
+            ParseDate(companyRow[0][4]));
         // A reply without column 6 leaves the base currency empty, which keeps the stored one.
         var baseCurrency = companyRow[0].Length > 6 ? companyRow[0][6] : string.Empty;
 
