@@ -195,7 +195,7 @@ internal static class ServiceClient
             // Process.Start can return null even without throwing. That counts as a failure.
             return process != null;
         }
-        catch (System.ComponentModel.Win32Exception)
+        catch (Win32Exception)
         {
             return false; // UAC prompt declined
         }
@@ -226,7 +226,7 @@ internal static class ServiceClient
             // the code sc.exe returns when the service is not running.
             return !process.HasExited || process.ExitCode == 0 || process.ExitCode == 1062;
         }
-        catch (System.ComponentModel.Win32Exception)
+        catch (Win32Exception)
         {
             return false;
         }

@@ -452,7 +452,7 @@ internal sealed class TrayContext : ApplicationContext
     /// PauseMenu gets this as the action for its items. The reply is shown as a balloon like the
     /// other menu actions.
     /// </summary>
-    private async void Run(Task<(bool ok, string message, Valralin.TallySync.Core.Ipc.PipeResponse data)> request) => Feedback(await request);
+    private async void Run(Task<(bool ok, string message, PipeResponse data)> request) => Feedback(await request);
 
     private void Feedback((bool ok, string message, PipeResponse? data) result)
     {
